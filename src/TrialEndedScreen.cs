@@ -150,7 +150,7 @@ public sealed class TrialEndedScreen : DC.Grid
             var result = await Licensing.Client.RefreshAsync(true);
             // An unreachable server is reported, but its status is still passed to Licensing.Set
             // as it came back.
-            if (result.Outcome == CheckOutcome.NoAnswer) Say("The licence server could not be reached, so nothing changed.");
+            if (result.Outcome == CheckOutcome.Unreachable) Say("The licence server could not be reached, so nothing changed.");
             Licensing.Set(result.Status);
         });
     }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Morph.Conversion;
 
 namespace Morph.Media;
 

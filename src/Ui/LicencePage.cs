@@ -122,7 +122,7 @@ public sealed class LicencePage : PageBase
         {
             LicenceState.Trial => "Everything works during the trial, with no watermark and no limit on length. After it ends, Morph stops working until a " +
                                   "licence key is entered; your files are untouched and your presets and history are kept.",
-            LicenceState.Expired => "The trial has ended. Enter a licence key to carry on.",
+            LicenceState.TrialEnded => "The trial has ended. Enter a licence key to carry on.",
             _ => s.Message,
         };
 
