@@ -252,8 +252,8 @@ public static class Work
     private static string DescribeResult(Plan plan)
     {
         var parts = new List<string> { plan.Target.Spec.Label };
-        if (plan.Video is { } v) parts.Add(v.Act == StreamAct.Copy ? Names.Codec(v.Src.Codec) : Containers.FamilyLabel(v.Family));
-        if (plan.Audio.FirstOrDefault() is { } a) parts.Add(a.Act == StreamAct.Copy ? Names.Codec(a.Src.Codec) : Containers.FamilyLabel(a.Family));
+        if (plan.Video is { } v) parts.Add(v.Act == Act.Copy ? Names.Codec(v.Src.Codec) : Containers.FamilyLabel(v.Family));
+        if (plan.Audio.FirstOrDefault() is { } a) parts.Add(a.Act == Act.Copy ? Names.Codec(a.Src.Codec) : Containers.FamilyLabel(a.Family));
         return string.Join(" · ", parts);
     }
 

@@ -147,7 +147,7 @@ public sealed class Converter
                 return new Outcome(false, Path.GetFileName(job.Output) + " is already there, and Morph does not overwrite files without being told to.");
 
             // room for it, up front, so a conversion does not fail two thirds of the way in
-            var needed = (long)(plan.File.Size * (plan.Kind == PlanKind.RemuxOnly ? 1.05 : 0.2));
+            var needed = (long)(plan.File.Size * (plan.Kind == PlanKind.Instant ? 1.05 : 0.2));
             var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(job.Output)));
             if (drive is { IsReady: true } && drive.AvailableFreeSpace < needed)
                 return new Outcome(false, $"There is not enough room on {drive.Name} for the result (about {Fmt.Size(needed)} needed).");
@@ -535,7 +535,7 @@ public sealed class Converter
             }
         }
 
-        var check = Probe.Read(file, reader: Containers.Reader(plan.Target.Spec));
+        var check = Probe.Read(file, format: Containers.Reader(plan.Target.Spec));
         if (check.Error != null)
             return "it cannot be opened (" + check.Error + ")";
         if (plan.Video != null && check.Video == null)

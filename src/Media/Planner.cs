@@ -68,6 +68,214 @@ public static class Planner
             : $"you asked for {Containers.FamilyLabel(video ? t.Video : t.Audio)}";
     }
 
+    // -- The plan ----------------------------------------------------------
+
+    /// <summary>
+    /// What the file becomes under the target, track by track: each track is copied unless
+    /// there is a reason to make it again, and every reason is given.
+    /// </summary>
+    public static Plan Make(MediaFile file, Target target, Capabilities caps)
+    {
+        var t = target;
+        var spec = t.Spec;
+        var plan = new Plan
+        {
+            File = file, Target = t, Start = t.Start, End = t.End,
+            CleanCut = t.Trimmed && t.Cut == "clean",
+        };
+        // Protection is named before a read error, so a protected file is never called broken.
+        if (file.Drm != null) return Refuse(plan, Drm.Refusal);
+        if (file.Error != null) return Refuse(plan, file.Error);
+
+        var subs = file.Of(Kind.Subtitle).ToList();
+        if (t.Subtitles == "burn" && spec.Video.Length > 0)
+            plan.BurnSub = t.BurnTrack > 0
+                ? subs.FirstOrDefault(s => s.Ordinal + 1 == t.BurnTrack)
+                : subs.FirstOrDefault(s => s.Forced) ?? subs.FirstOrDefault();
+
+        // The picture.
+        var v = file.Video;
+        if (v != null && spec.AudioOnly)
+            plan.Notes.Add($"The picture is left out: {spec.Label} files hold sound only.");
+        else if (v != null)
+        {
+            var holds = spec.Video.Contains(v.Codec);
+            var why = new List<string>();
+            if (spec.Animated) { }
+            else if (t.Video == "copy")
+            {
+                if (!holds) return Refuse(plan, $"The picture cannot be kept as it is: {WhyNot(v.Codec, spec, t, true)}.");
+            }
+            else
+            {
+                if (!holds || (t.Video == "auto" ? t.VideoOk.Count > 0 && !t.VideoOk.Any(f => Containers.IsFamily(v.Codec, f))
+                                                 : !Containers.IsFamily(v.Codec, t.Video)))
+                    why.Add(WhyNot(v.Codec, spec, t, true));
+                else if (t.ForceVideo) why.Add("re-encoding was asked for");
+                if (t.Need8Bit && v.BitDepth > 8) why.Add($"it is {v.BitDepth}-bit and the result must be 8-bit");
+                else if (t.Need8Bit && !Plain420.Contains(v.PixFmt)) why.Add($"its colour format ({v.PixFmt}) is not one that players take");
+                if (t.MaxHeight > 0 && ShownHeight(v) > t.MaxHeight) why.Add($"it is taller than {t.MaxHeight} pixels");
+                if (t.Fps > 0 && Math.Abs(v.Fps - t.Fps) > 0.01) why.Add($"the frame rate changes to {t.Fps:0.###}");
+                if (plan.BurnSub != null) why.Add("subtitles are burned in");
+                if (t.Hdr == "sdr" && v.Hdr) why.Add("HDR is converted to standard range");
+                if (t.Trimmed && t.Cut != "clean") why.Add("an exact cut needs it");
+            }
+
+            if (!spec.Animated && why.Count == 0)
+            {
+                plan.Video = new StreamPlan { Src = v, Act = Act.Copy, Family = Containers.FamilyOf(v.Codec), KeepHdr = v.Hdr };
+                plan.Lines.Add($"Picture: {v.Describe()}, copied as it is.");
+            }
+            else
+            {
+                var family = spec.Animated ? spec.Key : Family(t.Video, spec.VideoPrefer, t.VideoOk, caps, t.Hardware);
+                var encoder = Encoder(family, caps, t.Hardware);
+                if (encoder == null) return Refuse(plan, CannotMake(family));
+                var keepHdr = v.Hdr && t.Hdr != "sdr" && !t.Need8Bit && TenBitCapable(encoder);
+                plan.Video = new StreamPlan { Src = v, Act = Act.Encode, Family = family, Encoder = encoder, KeepHdr = keepHdr };
+                var on = EncoderLabel(encoder) is { Length: > 0 } hw ? ", on " + hw : "";
+                plan.Lines.Add(spec.Animated
+                    ? $"Picture: {Names.Codec(v.Codec)} made into {spec.Label}, {t.AnimWidth} px wide at most, {t.AnimFps:0.#} frames a second{on}."
+                    : $"Picture: {Names.Codec(v.Codec)} → {Containers.FamilyLabel(family)}{on}, because {Join(why)}.");
+                if (v.Hdr && !keepHdr) plan.Notes.Add("The picture is HDR: it is converted to standard range with tone mapping.");
+            }
+        }
+
+        // The sound.
+        var all = file.Of(Kind.Audio).ToList();
+        var picked = spec.Animated ? [] : t.AudioTracks switch
+        {
+            "all" => all,
+            "first" => all.Take(1).ToList(),
+            _ => all.Where(a => t.AudioTracks.Split(',').Any(p => int.TryParse(p.Trim(), out var n) && n == a.Ordinal + 1)).ToList(),
+        };
+        // The track players start with: the one asked for, else the one the file marks, else the first.
+        var preferred = picked.FirstOrDefault(a => a.Ordinal + 1 == t.DefaultAudio) ?? picked.FirstOrDefault(a => a.Default) ?? picked.FirstOrDefault();
+        if (spec.OneAudio && picked.Count > 1)
+        {
+            plan.Notes.Add($"{spec.Label} holds one soundtrack: only the default one is kept.");
+            picked = [preferred!];
+        }
+        if (all.Count > 0 && spec.Animated) plan.Notes.Add($"The sound is left out: {spec.Label} has none.");
+        else if (picked.Count < all.Count && !spec.OneAudio)
+            plan.Notes.Add($"{Core.Fmt.Count(all.Count - picked.Count, "soundtrack is", "soundtracks are")} left out, as asked.");
+
+        foreach (var a in picked)
+        {
+            var holds = spec.Audio.Contains(a.Codec);
+            var name = picked.Count > 1 ? $"Sound {a.Ordinal + 1}" : "Sound";
+            var why = new List<string>();
+            if (t.Audio == "copy")
+            {
+                if (!holds) return Refuse(plan, $"The sound cannot be kept as it is: {WhyNot(a.Codec, spec, t, false)}.");
+            }
+            else
+            {
+                if (!holds || (t.Audio == "auto" ? t.AudioOk.Count > 0 && !t.AudioOk.Any(f => Containers.IsFamily(a.Codec, f))
+                                                 : !Containers.IsFamily(a.Codec, t.Audio)))
+                    why.Add(WhyNot(a.Codec, spec, t, false));
+                if ((t.Channels == "mono" && a.Channels != 1) || (t.Channels == "stereo" && a.Channels != 2))
+                    why.Add(t.Channels + " was asked for");
+                if (t.SampleRate > 0 && a.SampleRate != t.SampleRate) why.Add($"{t.SampleRate / 1000.0:0.#} kHz was asked for");
+            }
+            var sp = new StreamPlan { Src = a, Channels = a.Channels, Family = Containers.FamilyOf(a.Codec), Default = a == preferred };
+            if (why.Count == 0)
+            {
+                plan.Lines.Add($"{name}: {a.Describe()}, copied as it is{(sp.Default && picked.Count > 1 ? " (players start with this one)" : "")}.");
+                if (t.Normalize) plan.Notes.Add($"{name} is copied, so its loudness is left as it is.");
+            }
+            else
+            {
+                sp.Act = Act.Encode;
+                sp.Family = Family(t.Audio, spec.AudioPrefer, t.AudioOk, caps, t.Hardware);
+                sp.Encoder = Encoder(sp.Family, caps, t.Hardware) ?? "";
+                if (sp.Encoder.Length == 0) return Refuse(plan, CannotMake(sp.Family));
+                sp.Channels = t.Channels == "mono" ? 1 : t.Channels == "stereo" ? 2 : a.Channels;
+                if (sp.Family == "mp3" || (sp.Encoder == "aac_mf" && !caps.AacSurround)) sp.Channels = Math.Min(sp.Channels, 2);
+                var on = EncoderLabel(sp.Encoder) is { Length: > 0 } hw ? ", on " + hw : "";
+                var channels = sp.Channels != a.Channels ? " " + Names.Channels(sp.Channels) : "";
+                plan.Lines.Add($"{name}: {Names.Codec(a.Codec)} → {Containers.FamilyLabel(sp.Family)}{channels}{on}, because {Join(why)}" +
+                               $"{(t.Normalize ? ", with its loudness evened out" : "")}{(sp.Default && picked.Count > 1 ? " (players start with this one)" : "")}.");
+            }
+            plan.Audio.Add(sp);
+        }
+
+        // Subtitles.
+        if (subs.Count > 0 && (t.Subtitles == "none" || !spec.Subtitles))
+            plan.Notes.Add(t.Subtitles == "none" ? "The subtitles are left out, as asked."
+                : $"The subtitles are left out: {spec.Label} cannot hold them.");
+        else if (t.Subtitles == "keep")
+            foreach (var s in subs)
+            {
+                var what = char.ToUpperInvariant(s.Describe()[0]) + s.Describe()[1..];
+                if (s.TextSubtitle && spec.TextSub != null && spec.TextSub != "" && spec.TextSub != s.Codec)
+                {
+                    plan.Subs.Add(new StreamPlan { Src = s, Act = Act.Encode, Family = spec.TextSub, Encoder = spec.TextSub });
+                    plan.Lines.Add($"{what}: converted to {Names.Codec(spec.TextSub)}, the kind {spec.Label} holds.");
+                }
+                else if (s.TextSubtitle ? spec.TextSub != null : spec.PicSubs.Contains(s.Codec))
+                {
+                    plan.Subs.Add(new StreamPlan { Src = s, Act = Act.Copy, Family = s.Codec });
+                    plan.Lines.Add($"{what}: copied as they are.");
+                }
+                else plan.Notes.Add($"{what} are left out: {spec.Label} cannot hold subtitles made of pictures. They can be burned in instead.");
+            }
+        else if (t.Subtitles == "burn" && plan.BurnSub == null && !spec.AudioOnly)
+            plan.Notes.Add("There are no subtitles to burn in.");
+
+        // The cover.
+        if (file.Cover is { } cover && t.CoverFile == null)
+        {
+            if (!spec.Cover) plan.Notes.Add($"The cover picture is left out: {spec.Label} cannot hold one.");
+            else
+            {
+                var copy = cover.Codec is "mjpeg" or "png";
+                plan.Cover = new StreamPlan { Src = cover, Act = copy ? Act.Copy : Act.Encode, Family = copy ? cover.Codec : "mjpeg", Encoder = copy ? "" : "mjpeg" };
+                plan.Lines.Add(copy ? "Cover picture: copied as it is." : $"Cover picture: {Names.Codec(cover.Codec)} → JPEG, the kind players show.");
+            }
+        }
+        else if (file.Cover != null && t.CoverFile == "") plan.Notes.Add("The cover picture is removed.");
+
+        if (plan.Video == null && plan.Audio.Count == 0)
+            return Refuse(plan, spec.AudioOnly ? $"There is no sound in this file for {spec.Label} to hold."
+                : spec.Animated ? $"There is no picture in this file to make {spec.Label} from."
+                : $"There is nothing in this file that {spec.Label} can hold.");
+
+        (plan.Kind, plan.Headline, plan.ShortKind) =
+            plan.Video is { Act: Act.Encode } ? (PlanKind.Reencode, "Picture re-encoded", "Re-encode")
+            : plan.Audio.Any(a => a.Act == Act.Encode) ? (PlanKind.Partial, plan.Video != null ? "Picture copied, sound converted" : "Sound converted", "Sound only")
+            : (PlanKind.Instant, "Instant, no quality loss", "Instant");
+        return plan;
+    }
+
+    static Plan Refuse(Plan plan, string why)
+    {
+        plan.Kind = PlanKind.Refused;
+        plan.Refusal = why;
+        plan.Headline = "Cannot convert";
+        return plan;
+    }
+
+    /// <summary>
+    /// The family a track is made in: the one asked for, else the first the format prefers that
+    /// the goal allows and this PC makes. Where none is made here, the first wanted one, so the
+    /// refusal can name it.
+    /// </summary>
+    static string Family(string asked, string[] prefer, List<string> ok, Capabilities caps, bool hardware)
+    {
+        if (asked is not "auto" and not "copy") return asked;
+        var wanted = prefer.Where(f => ok.Count == 0 || ok.Contains(f)).DefaultIfEmpty(prefer.FirstOrDefault() ?? "").ToList();
+        return wanted.FirstOrDefault(f => Encoder(f, caps, hardware) != null) ?? wanted[0];
+    }
+
+    /// <summary>The first working encoder of the family, passing over the graphics card's when that is not to be used.</summary>
+    static string? Encoder(string family, Capabilities caps, bool hardware) =>
+        Capabilities.Families.GetValueOrDefault(family, [])
+            .FirstOrDefault(e => caps.Works(e) && (hardware || !(e.EndsWith("_nvenc") || e.EndsWith("_qsv") || e.EndsWith("_amf"))));
+
+    static string CannotMake(string family) =>
+        $"{Containers.FamilyLabel(family)} cannot be made on this PC: neither the graphics card nor Windows has a working encoder for it, and Morph does not bring one.";
+
     // -- Rotation as the eye sees it -------------------------------------
 
     /// <summary>

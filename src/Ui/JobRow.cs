@@ -86,7 +86,7 @@ public sealed class JobRow : DC.Border
             // matches, with Orange for any other plan kind.
             var color = job.State == JobState.Done ? Kit.Good
                 : job.State is JobState.Failed or JobState.Skipped || plan?.Kind == PlanKind.Refused ? Kit.Bad
-                : plan?.Kind == PlanKind.Exact ? Kit.Good
+                : plan?.Kind == PlanKind.Instant ? Kit.Good
                 : plan?.Kind == PlanKind.Partial ? Kit.Watch : Kit.Orange;
             _badgeHolder.Child = badge.Length > 0 ? Kit.Badge(badge, color) : null;
         }

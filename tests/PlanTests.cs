@@ -1,0 +1,157 @@
+using Morph.Core;
+using Morph.Media;
+
+namespace Morph.Tests;
+
+public class PlanTests
+{
+    static readonly Capabilities Caps = Capabilities.Get();
+
+    /// <summary>Plans and runs a job as the queue's RunOne does.</summary>
+    static (Job Job, Outcome Outcome, MediaFile Result) Convert(string source, Target target)
+    {
+        var f = Media.Read(source);
+        var job = new Job { Source = f, Target = target, Plan = Planner.Make(f, target, Caps) };
+        job.Output = Path.Combine(Path.GetDirectoryName(source)!, Naming.Apply("{name} (converted)", source, target));
+        var outcome = new Converter().Run(job);
+        Assert.True(outcome.Ok, outcome.Message);
+        return (job, outcome, Media.Read(job.Output));
+    }
+
+    [Fact]
+    public void Mkv_with_h264_and_mp3_is_rewrapped_instantly_and_recorded()
+    {
+        var (job, outcome, result) = Convert(Media.Video("film.mkv", "libx264", "libmp3lame"), Target.ForGoal("any"));
+        Assert.Equal(PlanKind.Instant, job.Plan.Kind);
+        Assert.Equal("Instant, no quality loss", outcome.Message);
+        Assert.Equal("MP4", result.Container);
+        Assert.Equal(["h264", "mp3"], result.Streams.Select(s => s.Codec));
+        Assert.InRange(result.Duration, 1.8, 2.3);
+        Assert.False(File.Exists(job.Output + Journal.PartSuffix));
+
+        Work.Record("Convert", job.Source, job.Output, job.Plan, job.Seconds, job.OutputSize, job.Target);
+        var row = Session.Data.History(1).Single();
+        Assert.Equal((job.Output, "Instant", "MKV · H.264 · MP3", "MP4 · H.264 · MP3"), (row.Output, row.Kind, row.From, row.To));
+    }
+
+    [Fact]
+    public void Dolby_sound_becomes_mp3_while_the_picture_is_copied()
+    {
+        var (job, _, result) = Convert(Media.Video("film.mkv", "libx264", "ac3"), Target.ForGoal("any"));
+        Assert.Equal(PlanKind.Partial, job.Plan.Kind);
+        Assert.Equal((Act.Copy, Act.Encode), (job.Plan.Video!.Act, job.Plan.Audio.Single().Act));
+        Assert.Equal(["h264", "mp3"], result.Streams.Select(s => s.Codec));
+    }
+
+    [Fact]
+    public void Webm_re_encodes_to_vp9_and_opus()
+    {
+        var (job, _, result) = Convert(Media.Video("film.mkv", "libx264", "libmp3lame"), Target.ForFormat("webm"));
+        Assert.Equal(PlanKind.Reencode, job.Plan.Kind);
+        Assert.Equal(("libvpx-vp9", "libopus"), (job.Plan.Video!.Encoder, job.Plan.Audio.Single().Encoder));
+        Assert.Equal(["vp9", "opus"], result.Streams.Select(s => s.Codec));
+        Assert.Contains("WebM cannot hold H.264", job.Plan.Lines[0]);
+    }
+
+    [Fact]
+    public void A_clean_cut_keeps_the_part_asked_for()
+    {
+        var source = Media.Make("film.mkv", [.. Media.Picture(4), .. Media.Sound(4), "-c:v", "libx264", "-g", "25", "-c:a", "libmp3lame"]);
+        var t = Target.ForFormat("mkv");
+        (t.Start, t.End, t.Cut) = (1, 3, "clean");
+        var (job, _, result) = Convert(source, t);
+        Assert.True(job.Plan.CleanCut);
+        Assert.Equal(PlanKind.Instant, job.Plan.Kind);
+        Assert.InRange(result.Duration, 1.7, 2.4);
+    }
+
+    // The rules below are read off made-up files: what ffprobe would have said of them.
+    static MediaFile Made(params StreamInfo[] streams) =>
+        new() { Path = "/films/film.mkv", Format = "matroska,webm", Duration = 60, Size = 1_000_000, Streams = [.. streams] };
+
+    static StreamInfo V(string codec, int height = 1080, int depth = 8, string pix = "yuv420p") =>
+        new() { Kind = Kind.Video, Codec = codec, Width = height * 16 / 9, Height = height, BitDepth = depth, PixFmt = pix, Fps = 25 };
+
+    static StreamInfo A(string codec, int ordinal, bool isDefault = false) =>
+        new() { Kind = Kind.Audio, Codec = codec, Index = ordinal + 1, Ordinal = ordinal, Channels = 2, SampleRate = 48000, Default = isDefault };
+
+    static StreamInfo S(string codec, int ordinal) =>
+        new() { Kind = Kind.Subtitle, Codec = codec, Index = 10 + ordinal, Ordinal = ordinal };
+
+    [Fact]
+    public void Refusals_give_their_reason()
+    {
+        var asked = Target.ForFormat("mkv");
+        asked.Video = "h264";
+        var plan = Planner.Make(Made(V("vp9"), A("opus", 0)), asked, Caps);
+        Assert.Equal(PlanKind.Refused, plan.Kind);
+        Assert.Equal("H.264 cannot be made on this PC: neither the graphics card nor Windows has a working encoder for it, and Morph does not bring one.", plan.Refusal);
+
+        var copy = Target.ForFormat("mp4");
+        copy.Video = "copy";
+        Assert.Equal("The picture cannot be kept as it is: MP4 cannot hold VP8.", Planner.Make(Made(V("vp8"), A("aac", 0)), copy, Caps).Refusal);
+
+        var locked = Made(V("h264"));
+        locked.Drm = "Its tracks are stored encrypted.";
+        Assert.Equal(Drm.Refusal, Planner.Make(locked, Target.ForFormat("mkv"), Caps).Refusal);
+        Assert.Equal(PlanKind.Refused, Planner.Make(Made(V("h264")), Target.ForFormat("mp3"), Caps).Kind);
+    }
+
+    [Fact]
+    public void Soundtracks_are_picked_by_place_and_one_format_holds_only_the_default()
+    {
+        var f = Made(V("h264"), A("aac", 0), A("mp3", 1, isDefault: true), A("flac", 2));
+        var t = Target.ForFormat("mkv");
+        t.AudioTracks = "1,3";
+        t.DefaultAudio = 3;
+        var plan = Planner.Make(f, t, Caps);
+        Assert.Equal([0, 2], plan.Audio.Select(a => a.Src.Ordinal));
+        Assert.Equal(2, plan.Audio.Single(a => a.Default).Src.Ordinal);
+
+        plan = Planner.Make(f, Target.ForFormat("mp3"), Caps);
+        var only = Assert.Single(plan.Audio);
+        Assert.Equal((1, Act.Copy, true), (only.Src.Ordinal, only.Act, only.Default));
+        Assert.Null(plan.Video);
+
+        t.AudioTracks = "first";
+        Assert.Equal(0, Planner.Make(f, t, Caps).Audio.Single().Src.Ordinal);
+    }
+
+    [Fact]
+    public void Text_subtitles_are_converted_for_mp4_and_picture_ones_left_out()
+    {
+        var plan = Planner.Make(Made(V("h264"), A("mp3", 0), S("subrip", 0), S("hdmv_pgs_subtitle", 1)), Target.ForFormat("mp4"), Caps);
+        var sub = Assert.Single(plan.Subs);
+        Assert.Equal(("subrip", Act.Encode, "mov_text"), (sub.Src.Codec, sub.Act, sub.Encoder));
+        Assert.Contains(plan.Notes, n => n.Contains("burned in"));
+        Assert.Equal(PlanKind.Instant, plan.Kind);
+
+        var mkv = Planner.Make(Made(V("h264"), S("subrip", 0), S("hdmv_pgs_subtitle", 1)), Target.ForFormat("mkv"), Caps);
+        Assert.All(mkv.Subs, s => Assert.Equal(Act.Copy, s.Act));
+        Assert.Equal(2, mkv.Subs.Count);
+    }
+
+    [Fact]
+    public void Ten_bit_h264_must_be_made_again_where_eight_bits_are_needed()
+    {
+        var plain = Planner.Make(Made(V("h264"), A("mp3", 0)), Target.ForGoal("web"), Caps);
+        Assert.Equal(PlanKind.Instant, plain.Kind);
+        var deep = Planner.Make(Made(V("h264", depth: 10, pix: "yuv420p10le"), A("mp3", 0)), Target.ForGoal("web"), Caps);
+        Assert.Equal(PlanKind.Refused, deep.Kind);
+        Assert.StartsWith("H.264 cannot be made on this PC", deep.Refusal);
+    }
+
+    [Fact]
+    public void A_picture_taller_than_asked_is_made_smaller()
+    {
+        var t = Target.ForFormat("webm");
+        t.MaxHeight = 720;
+        var plan = Planner.Make(Made(V("vp9"), A("opus", 0)), t, Caps);
+        Assert.Equal(PlanKind.Reencode, plan.Kind);
+        Assert.Contains("it is taller than 720 pixels", plan.Lines[0]);
+        Assert.Equal((1280, 720), Builder.OutSize(plan.Video!.Src, t));
+
+        t.MaxHeight = 1080;
+        Assert.Equal(PlanKind.Instant, Planner.Make(Made(V("vp9"), A("opus", 0)), t, Caps).Kind);
+    }
+}
