@@ -81,7 +81,7 @@ public static class Builder
     }
 
     // Encoder argument sets -------------------------------------------------------
-    static IEnumerable<string> VideoEncoder(StreamPlan sp, Target t, StreamInfo v, string spec)
+    internal static IEnumerable<string> VideoEncoder(StreamPlan sp, Target t, StreamInfo v, string spec)
     {
         var enc = sp.Encoder;
         var q = t.Quality switch { "smaller" => 2, "high" => 0, _ => 1 };
@@ -157,7 +157,7 @@ public static class Builder
         return ve;
     }
 
-    static string PixFmt(StreamPlan sp) => sp.Encoder switch
+    internal static string PixFmt(StreamPlan sp) => sp.Encoder switch
     {
         "prores_ks" => "yuv422p10le",
         "dnxhd"     => "yuv422p",
@@ -169,7 +169,7 @@ public static class Builder
     };
 
     // Audio -----------------------------------------------------------------------
-    static IEnumerable<string> AudioEncoder(StreamPlan sp, Target t, int n)
+    internal static IEnumerable<string> AudioEncoder(StreamPlan sp, Target t, int n)
     {
         var o = new List<string> { $"-c:a:{n}", sp.Encoder };
         var a = sp.Src;

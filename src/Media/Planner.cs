@@ -261,7 +261,7 @@ public static class Planner
     /// the goal allows and this PC makes. Where none is made here, the first wanted one, so the
     /// refusal can name it.
     /// </summary>
-    static string Family(string asked, string[] prefer, List<string> ok, Capabilities caps, bool hardware)
+    internal static string Family(string asked, string[] prefer, List<string> ok, Capabilities caps, bool hardware)
     {
         if (asked is not "auto" and not "copy") return asked;
         var wanted = prefer.Where(f => ok.Count == 0 || ok.Contains(f)).DefaultIfEmpty(prefer.FirstOrDefault() ?? "").ToList();
@@ -269,11 +269,11 @@ public static class Planner
     }
 
     /// <summary>The first working encoder of the family, passing over the graphics card's when that is not to be used.</summary>
-    static string? Encoder(string family, Capabilities caps, bool hardware) =>
+    internal static string? Encoder(string family, Capabilities caps, bool hardware) =>
         Capabilities.Families.GetValueOrDefault(family, [])
             .FirstOrDefault(e => caps.Works(e) && (hardware || !(e.EndsWith("_nvenc") || e.EndsWith("_qsv") || e.EndsWith("_amf"))));
 
-    static string CannotMake(string family) =>
+    internal static string CannotMake(string family) =>
         $"{Containers.FamilyLabel(family)} cannot be made on this PC: neither the graphics card nor Windows has a working encoder for it, and Morph does not bring one.";
 
     // -- Rotation as the eye sees it -------------------------------------
