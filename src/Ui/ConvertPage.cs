@@ -225,7 +225,7 @@ public sealed class ConvertPage : PageBase, IDropTarget
         Session.Data.Change(s => s.LastTarget = _target.ToJson());
         var settings = Session.Data.LoadSettings();
         foreach (var j in Work.Jobs.ToList())
-            if (j.State == JobState.Waiting && !j.OwnSettings) Work.Retarget(j, _target, settings);
+            if (j.State == JobState.Waiting && !j.OwnSettings) Work.Retarget(j, _target, settings, own: false);
         Sync();
         if (refreshEditor && _advanced.Visibility == Visibility.Visible) _editor.Set(_target);
     }

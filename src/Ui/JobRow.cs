@@ -36,8 +36,8 @@ public sealed class JobRow : DC.Border
         _estimate.Cursor = DI.Cursors.Hand;
         _estimate.MouseLeftButtonUp += (_, _) => page.Estimate(this);
 
-        var body = Kit.Stack(3, top, _source, _lines.At(l: 0, t: 5), _notes,
-            Kit.Inline(14, _output, _estimate).At(l: 0, t: 4), _meter.At(l: 0, t: 6), _status);
+        var body = Kit.Stack(3, top, _source, _lines.At(0, 5), _notes,
+            Kit.Inline(14, _output, _estimate).At(0, 4), _meter.At(0, 6), _status);
 
         var buttons = Kit.Inline(0, _up, _down, _own, _show, _remove);
         buttons.VerticalAlignment = DW.VerticalAlignment.Top;

@@ -70,7 +70,7 @@ public sealed class HistoryPage : PageBase
                     // is null and only the navigation takes place.
                     convert?.Choose(Target.FromJson(h.Target));
                     Kit.Navigate?.Invoke("Convert");
-                    convert?.AddPaths(h.Input);
+                    convert?.AddPaths([h.Input]);
                 };
                 buttons.Add(again);
             }

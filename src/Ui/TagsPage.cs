@@ -101,7 +101,7 @@ public sealed class TagsPage : PageBase, IDropTarget
                 DockPanel.SetDock(remove, System.Windows.Controls.Dock.Right);
                 row.Children.Add(remove);
                 var have = string.Join("  ·  ", new[] { f.Tag("title"), f.Tag("artist"), f.Tag("album") }.Where(x => x.Length > 0));
-                row.Children.Add(Kit.Stack(1, Kit.T(f.Name, 13, strong: true), Kit.T(f.Drm is not null
+                row.Children.Add(Kit.Stack(1, Kit.T(f.Name, 13, bold: true), Kit.T(f.Drm is not null
                     ? "This file is copy-protected (DRM), so Morph cannot convert it and does not try to get around the protection."
                     : f.Error ?? ((have.Length > 0 ? have : "No tags") + (f.Cover is not null ? "  ·  has a cover" : "")), 12, f.Drm is not null || f.Error is not null ? Kit.Bad : Kit.Dim)));
                 _list.Children.Add(row);
