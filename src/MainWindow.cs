@@ -31,7 +31,7 @@ public sealed class MainWindow : Window
         AllowDrop = true;
 
         Convert = new ConvertPage();
-        Pages = [Convert, new JoinPage(), new SplitPage(), new TagsPage(),
+        Pages = [Convert, new TrimPage(), new JoinPage(), new SplitPage(), new TagsPage(), new DoctorPage(),
                  new PresetsPage(), new HistoryPage(), new SettingsPage(), new HelpPage(), new LicencePage()];
 
         var brand = Kit.Inline(10, Logo(28), Kit.T("Morph", 18, bold: true, centre: true));

@@ -63,6 +63,12 @@ public class PlanTests
         Assert.True(job.Plan.CleanCut);
         Assert.Equal(PlanKind.Instant, job.Plan.Kind);
         Assert.InRange(result.Duration, 1.7, 2.4);
+
+        // An exact cut starts on the frame asked for, so the picture is made again.
+        t.Cut = "precise";
+        var exact = Planner.Make(job.Source, t, Caps);
+        Assert.Equal((PlanKind.Reencode, false), (exact.Kind, exact.CleanCut));
+        Assert.Contains("an exact cut needs it", exact.Lines[0]);
     }
 
     // The rules below are read off made-up files: what ffprobe would have said of them.

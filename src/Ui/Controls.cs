@@ -49,6 +49,8 @@ public sealed class FileSlot : Button
         Content = Kit.T("Looking inside " + Path.GetFileName(path) + "…", 14, Kit.Dim);
         Task.Run(() =>
         {
+            // The encoders are known before the page plans anything with the file.
+            Capabilities.Get();
             var read = Probe.Read(Path.GetFullPath(path));
             Dispatcher.BeginInvoke(() =>
             {
