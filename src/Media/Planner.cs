@@ -101,12 +101,12 @@ public static class Planner
         {
             var holds = spec.Video.Contains(v.Codec);
             var why = new List<string>();
-            if (spec.Animated) { }
-            else if (t.Video == "copy")
+            // GIF and WebP always make their picture; "copy" keeps it whatever else is asked.
+            if (t.Video == "copy" && !spec.Animated)
             {
                 if (!holds) return Refuse(plan, $"The picture cannot be kept as it is: {WhyNot(v.Codec, spec, t, true)}.");
             }
-            else
+            else if (!spec.Animated)
             {
                 if (!holds || (t.Video == "auto" ? t.VideoOk.Count > 0 && !t.VideoOk.Any(f => Containers.IsFamily(v.Codec, f))
                                                  : !Containers.IsFamily(v.Codec, t.Video)))
@@ -201,7 +201,11 @@ public static class Planner
         }
 
         // Subtitles.
-        if (subs.Count > 0 && (t.Subtitles == "none" || !spec.Subtitles))
+        if (t.Subtitles == "burn")
+        {
+            if (plan.BurnSub == null && !spec.AudioOnly) plan.Notes.Add("There are no subtitles to burn in.");
+        }
+        else if (subs.Count > 0 && (t.Subtitles == "none" || !spec.Subtitles))
             plan.Notes.Add(t.Subtitles == "none" ? "The subtitles are left out, as asked."
                 : $"The subtitles are left out: {spec.Label} cannot hold them.");
         else if (t.Subtitles == "keep")
@@ -220,8 +224,6 @@ public static class Planner
                 }
                 else plan.Notes.Add($"{what} are left out: {spec.Label} cannot hold subtitles made of pictures. They can be burned in instead.");
             }
-        else if (t.Subtitles == "burn" && plan.BurnSub == null && !spec.AudioOnly)
-            plan.Notes.Add("There are no subtitles to burn in.");
 
         // The cover.
         if (file.Cover is { } cover && t.CoverFile == null)
