@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 using Morph.Core;
 using Morph.Media;
 using Morph.Ui;
@@ -32,24 +34,27 @@ public sealed class App : Application
     /// <summary>A rounded choice that fills with the accent colour when it is the one chosen.</summary>
     static Style PillStyle()
     {
+        // The brushes are bound rather than set: a style freezes the values it is given, and the
+        // theme must still be able to change their colours.
+        static Binding Of(Brush brush) => new() { Source = brush };
         var border = new FrameworkElementFactory(typeof(Border), "pill");
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(15));
         border.SetValue(Border.PaddingProperty, new Thickness(14, 6, 14, 6));
         border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
-        border.SetValue(Border.BorderBrushProperty, Kit.Line);
-        border.SetValue(Border.BackgroundProperty, Kit.Panel);
+        border.SetBinding(Border.BorderBrushProperty, Of(Kit.Line));
+        border.SetBinding(Border.BackgroundProperty, Of(Kit.Panel));
         var content = new FrameworkElementFactory(typeof(ContentPresenter));
         content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         border.AppendChild(content);
         var template = new ControlTemplate(typeof(RadioButton)) { VisualTree = border };
         var chosen = new Trigger { Property = ToggleButton.IsCheckedProperty, Value = true };
-        chosen.Setters.Add(new Setter(Border.BackgroundProperty, Kit.Accent, "pill"));
-        chosen.Setters.Add(new Setter(Border.BorderBrushProperty, Kit.Accent, "pill"));
-        chosen.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.White));
+        chosen.Setters.Add(new Setter(Border.BackgroundProperty, Of(Kit.Accent), "pill"));
+        chosen.Setters.Add(new Setter(Border.BorderBrushProperty, Of(Kit.Accent), "pill"));
+        chosen.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
         template.Triggers.Add(chosen);
         var style = new Style(typeof(RadioButton));
         style.Setters.Add(new Setter(Control.TemplateProperty, template));
-        style.Setters.Add(new Setter(Control.ForegroundProperty, Kit.Fg));
+        style.Setters.Add(new Setter(Control.ForegroundProperty, Of(Kit.Fg)));
         style.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
         style.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0)));
         return style;

@@ -128,7 +128,11 @@ public sealed class MainWindow : Window
         if (preset != null)
         {
             if (Session.Data.FindPreset(preset) is { } p) Convert.Choose(p.Target);
-            else Say($"There is no preset called \"{preset}\"; the files use the settings last chosen.", true);
+            else
+            {
+                Say($"There is no preset called \"{preset}\", so the files wait with the settings last chosen.", true);
+                preset = null;
+            }
         }
         if (paths.Count == 0) return;
         Show(Convert);
