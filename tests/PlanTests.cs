@@ -71,6 +71,40 @@ public class PlanTests
         Assert.Contains("an exact cut needs it", exact.Lines[0]);
     }
 
+    [Fact]
+    public void Queued_files_never_aim_at_the_same_result_or_overwrite_unasked()
+    {
+        var source = Media.Video("clip.mkv", "libx264", "libmp3lame");
+        var settings = new Settings { Pattern = "{name} ({format})" };
+        var first = new Job { Source = Media.Read(source), Target = Target.ForFormat("mp4") };
+        var second = new Job { Source = first.Source, Target = first.Target };
+        try
+        {
+            Work.PlaceOutput(first, settings);
+            Work.Jobs.Add(first);
+            Work.PlaceOutput(second, settings);
+            var dir = Path.GetDirectoryName(source)!;
+            Assert.Equal(Path.Combine(dir, "clip (MP4).mp4"), first.Output);
+            Assert.Equal(Path.Combine(dir, "clip (MP4) (2).mp4"), second.Output);
+
+            settings.OutputMode = "folder";
+            settings.OutputFolder = Path.Combine(Media.Dir, "results");
+            Work.PlaceOutput(first, settings);
+            Assert.Equal(Path.Combine(Media.Dir, "results", "clip (MP4).mp4"), first.Output);
+        }
+        finally { Work.Jobs.Clear(); }
+
+        // A result that is already there is left alone unless overwriting was allowed.
+        Directory.CreateDirectory(settings.OutputFolder);
+        File.WriteAllText(first.Output, "");
+        first.Plan = Planner.Make(first.Source, first.Target, Caps);
+        Assert.True(Work.Conflict(first));
+        var outcome = new Converter().Run(first);
+        Assert.False(outcome.Ok);
+        Assert.Equal("clip (MP4).mp4 is already there, and Morph does not overwrite files without being told to.", outcome.Message);
+        Assert.Equal(0, new FileInfo(first.Output).Length);
+    }
+
     // The rules below are read off made-up files: what ffprobe would have said of them.
     static MediaFile Made(params StreamInfo[] streams) =>
         new() { Path = "/films/film.mkv", Format = "matroska,webm", Duration = 60, Size = 1_000_000, Streams = [.. streams] };
