@@ -95,8 +95,7 @@ public static class Joiner
                 var family = Planner.Family("auto", spec.AudioPrefer, [], caps, target.Hardware);
                 var encoder = Planner.Encoder(family, caps, target.Hardware);
                 if (encoder == null) return (args, spec, Planner.CannotMake(family));
-                sound = new StreamPlan { Src = a, Act = Act.Encode, Family = family, Encoder = encoder, Channels = a.Channels };
-                if (family == "mp3" || (encoder == "aac_mf" && !caps.AacSurround)) sound.Channels = Math.Min(a.Channels, 2);
+                sound = new StreamPlan { Src = a, Act = Act.Encode, Family = family, Encoder = encoder, Channels = Planner.Channels(a.Channels, family, encoder, caps) };
             }
 
             // Each file's picture is fitted into the first's size and rate, and its sound into the

@@ -108,9 +108,7 @@ public static class Planner
             }
             else if (!spec.Animated)
             {
-                if (!holds || (t.Video == "auto" ? t.VideoOk.Count > 0 && !t.VideoOk.Any(f => Containers.IsFamily(v.Codec, f))
-                                                 : !Containers.IsFamily(v.Codec, t.Video)))
-                    why.Add(WhyNot(v.Codec, spec, t, true));
+                if (!holds || !Wanted(v.Codec, t, true)) why.Add(WhyNot(v.Codec, spec, t, true));
                 else if (t.ForceVideo) why.Add("re-encoding was asked for");
                 if (t.Need8Bit && v.BitDepth > 8) why.Add($"it is {v.BitDepth}-bit and the result must be 8-bit");
                 else if (t.Need8Bit && !Plain420.Contains(v.PixFmt)) why.Add($"its colour format ({v.PixFmt}) is not one that players take");
@@ -171,9 +169,7 @@ public static class Planner
             }
             else
             {
-                if (!holds || (t.Audio == "auto" ? t.AudioOk.Count > 0 && !t.AudioOk.Any(f => Containers.IsFamily(a.Codec, f))
-                                                 : !Containers.IsFamily(a.Codec, t.Audio)))
-                    why.Add(WhyNot(a.Codec, spec, t, false));
+                if (!holds || !Wanted(a.Codec, t, false)) why.Add(WhyNot(a.Codec, spec, t, false));
                 if ((t.Channels == "mono" && a.Channels != 1) || (t.Channels == "stereo" && a.Channels != 2))
                     why.Add(t.Channels + " was asked for");
                 if (t.SampleRate > 0 && a.SampleRate != t.SampleRate) why.Add($"{t.SampleRate / 1000.0:0.#} kHz was asked for");
@@ -190,8 +186,7 @@ public static class Planner
                 sp.Family = Family(t.Audio, spec.AudioPrefer, t.AudioOk, caps, t.Hardware);
                 sp.Encoder = Encoder(sp.Family, caps, t.Hardware) ?? "";
                 if (sp.Encoder.Length == 0) return Refuse(plan, CannotMake(sp.Family));
-                sp.Channels = t.Channels == "mono" ? 1 : t.Channels == "stereo" ? 2 : a.Channels;
-                if (sp.Family == "mp3" || (sp.Encoder == "aac_mf" && !caps.AacSurround)) sp.Channels = Math.Min(sp.Channels, 2);
+                sp.Channels = Channels(t.Channels == "mono" ? 1 : t.Channels == "stereo" ? 2 : a.Channels, sp.Family, sp.Encoder, caps);
                 var on = EncoderLabel(sp.Encoder) is { Length: > 0 } hw ? ", on " + hw : "";
                 var channels = sp.Channels != a.Channels ? " " + Names.Channels(sp.Channels) : "";
                 plan.Lines.Add($"{name}: {Names.Codec(a.Codec)} → {Containers.FamilyLabel(sp.Family)}{channels}{on}, because {Join(why)}" +
@@ -257,6 +252,17 @@ public static class Planner
         plan.Headline = "Cannot convert";
         return plan;
     }
+
+    /// <summary>Whether the codec is one the target keeps: under "auto" one its goal lists (any, when it lists none), else the one asked for.</summary>
+    static bool Wanted(string codec, Target t, bool video)
+    {
+        var (asked, ok) = video ? (t.Video, t.VideoOk) : (t.Audio, t.AudioOk);
+        return asked == "auto" ? ok.Count == 0 || ok.Any(f => Containers.IsFamily(codec, f)) : Containers.IsFamily(codec, asked);
+    }
+
+    /// <summary>The channels written: MP3, and Windows' AAC encoder where it takes no 5.1, hold two at most.</summary>
+    internal static int Channels(int wanted, string family, string encoder, Capabilities caps) =>
+        family == "mp3" || (encoder == "aac_mf" && !caps.AacSurround) ? Math.Min(wanted, 2) : wanted;
 
     /// <summary>
     /// The family a track is made in: the one asked for, else the first the format prefers that
