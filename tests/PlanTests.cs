@@ -105,6 +105,25 @@ public class PlanTests
         Assert.Equal(0, new FileInfo(first.Output).Length);
     }
 
+    [Fact]
+    public void A_webm_under_the_web_goal_switched_to_webm_is_kept_as_it_is()
+    {
+        var f = Media.Read(Media.Make("clip.webm", [.. Media.Picture(1), .. Media.Sound(1), "-c:v", "libvpx-vp9", "-deadline", "realtime", "-c:a", "libopus"]));
+        var t = Target.ForGoal("web");
+        t.Container = "webm";
+        Assert.Equal(PlanKind.Instant, Planner.Make(f, t, Caps).Kind);
+    }
+
+    [Fact]
+    public void An_exact_cut_makes_the_picture_again_in_its_own_family()
+    {
+        var f = Media.Read(Media.Make("film.mkv", [.. Media.Picture(1), "-c:v", "libvpx-vp9", "-deadline", "realtime"]));
+        var t = Target.ForFormat("mkv");
+        (t.Start, t.Cut) = (0.5, "precise");
+        var video = Planner.Make(f, t, Caps).Video!;
+        Assert.Equal((Act.Encode, "vp9", "libvpx-vp9"), (video.Act, video.Family, video.Encoder));
+    }
+
     // The rules below are read off made-up files: what ffprobe would have said of them.
     static MediaFile Made(params StreamInfo[] streams) =>
         new() { Path = "/films/film.mkv", Format = "matroska,webm", Duration = 60, Size = 1_000_000, Streams = [.. streams] };
@@ -169,6 +188,16 @@ public class PlanTests
         var mkv = Planner.Make(Made(V("h264"), S("subrip", 0), S("hdmv_pgs_subtitle", 1)), Target.ForFormat("mkv"), Caps);
         Assert.All(mkv.Subs, s => Assert.Equal(Act.Copy, s.Act));
         Assert.Equal(2, mkv.Subs.Count);
+    }
+
+    [Fact]
+    public void Subtitles_are_not_burned_into_a_picture_kept_as_it_is()
+    {
+        var t = Target.ForFormat("mkv");
+        (t.Video, t.Subtitles) = ("copy", "burn");
+        var plan = Planner.Make(Made(V("h264"), A("mp3", 0), S("subrip", 0)), t, Caps);
+        Assert.Null(plan.BurnSub);
+        Assert.Contains("The subtitles cannot be burned in: the picture is kept as it is.", plan.Notes);
     }
 
     [Fact]

@@ -46,6 +46,46 @@ public class ToolTests
     }
 
     [Fact]
+    public void Sideways_clips_join_into_an_upright_picture()
+    {
+        var files = new[] { ("one.mp4", "320x240"), ("two.mp4", "160x128") }.Select(c =>
+        {
+            var plain = Media.Make(c.Item1, [.. Media.Picture(1, c.Item2), .. Media.Sound(1), "-c:v", "libx264", "-c:a", "libmp3lame"]);
+            return Media.Read(Media.Make(c.Item1, "-i", plain, "-c", "copy", "-metadata:s:v:0", "rotate=90"));
+        }).ToList();
+        Assert.Equal(240, Planner.ShownWidth(files[0].Video!));
+        var output = Path.Combine(Path.GetDirectoryName(files[0].Path)!, "joined.mp4");
+        var (outcome, _) = ToolRun.Join(files, output, new Converter());
+        Assert.True(outcome.Ok, outcome.Message);
+        var joined = Media.Read(output).Video!;
+        Assert.Equal((240, 320), (Planner.ShownWidth(joined), Planner.ShownHeight(joined)));
+    }
+
+    [Fact]
+    public void Surround_sound_is_joined_into_opus()
+    {
+        var files = new[] { ("one.mkv", "320x240"), ("two.mkv", "160x160") }.Select(c => Media.Read(Media.Make(c.Item1,
+            [.. Media.Picture(1, c.Item2), .. Media.Sound(1), "-c:v", "libx264", "-c:a", "ac3", "-ac", "6"]))).ToList();
+        var output = Path.Combine(Path.GetDirectoryName(files[0].Path)!, "joined.mkv");
+        var (outcome, _) = ToolRun.Join(files, output, new Converter());
+        Assert.True(outcome.Ok, outcome.Message);
+        var sound = Media.Read(output).Of(Kind.Audio).Single();
+        Assert.Equal(("opus", 6), (sound.Codec, sound.Channels));
+    }
+
+    [Fact]
+    public void Mov_clips_with_a_timecode_track_join_without_re_encoding()
+    {
+        var files = new[] { "one.mov", "two.mov" }.Select(n => Media.Read(Media.Make(n,
+            [.. Media.Picture(1), .. Media.Sound(1), "-c:v", "libx264", "-c:a", "libmp3lame", "-timecode", "00:00:00:00"]))).ToList();
+        Assert.Contains(files[0].Streams, s => s.Kind == Kind.Other);
+        var output = Path.Combine(Path.GetDirectoryName(files[0].Path)!, "joined.mov");
+        var (outcome, stitched) = ToolRun.Join(files, output, new Converter());
+        Assert.True(outcome.Ok, outcome.Message);
+        Assert.True(stitched);
+    }
+
+    [Fact]
     public void A_file_is_split_into_parts_that_add_up_to_it()
     {
         var f = Media.Read(Clip("long.mkv", 10));
@@ -118,5 +158,16 @@ public class ToolTests
         var broken = Doctor.Examine(Media.Read(path), caps);
         Assert.Equal("This file cannot be read.", broken.Verdict);
         Assert.False(Assert.Single(broken.Findings).Fixable);
+    }
+
+    [Fact]
+    public void A_picture_above_4k_is_fixed_down_to_4k()
+    {
+        var caps = Capabilities.Get();
+        var tall = Doctor.Examine(Media.Read(Media.Make("tall.mkv", [.. Media.Picture(0.04, "2000x4400"), "-c:v", "libx264"])), caps);
+        Assert.Contains(tall.Findings, x => x is { What: "2000×4400 (above 4K)", Fixable: true });
+        Assert.Equal(3840, tall.Fix!.MaxHeight);
+        var wide = Doctor.Examine(Media.Read(Media.Make("wide.mkv", [.. Media.Picture(0.04, "4400x2000"), "-c:v", "libx264"])), caps);
+        Assert.Equal(2160, wide.Fix!.MaxHeight);
     }
 }

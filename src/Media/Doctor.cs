@@ -56,6 +56,7 @@ public static class Doctor
         // and audio codec alone, and the video-only checks further down are skipped.
         bool audioOnly = v is null;
         var facts = report.Findings;
+        var maxHeight = 0;
 
         // The container.
         if (!audioOnly)
@@ -156,7 +157,11 @@ public static class Doctor
             // Above 4096 on the larger side is marked fixable; between 1921 and 4096 is only a
             // note, since the plan keeps the size.
             if (Math.Max(shownH, shownW) > 4096)
+            {
                 facts.Add(new Finding("Video", $"{v.Width}×{v.Height} (above 4K)", "Larger than nearly every phone and TV can decode.", true));
+                // The fix brings it down to 4K: 2160 high when it is wider than tall, 3840 when taller.
+                maxHeight = shownH > shownW ? 3840 : 2160;
+            }
             else if (Math.Max(shownH, shownW) > 1920)
                 facts.Add(new Finding("Video", $"{v.Width}×{v.Height} (4K)", "Older phones, older TVs and slow computers stutter on 4K or refuse it. Morph keeps the size unless you ask for a smaller one.", false));
             // The limit of 61 rather than 60 leaves room for rates like 59.94 and 60 to pass
@@ -253,6 +258,7 @@ public static class Doctor
         // Audio-only files aim at MP3; files with video aim at the broad "any" goal. The plan is
         // built from the file, the target and the machine's capabilities.
         report.Fix = audioOnly ? Target.ForFormat("mp3") : Target.ForGoal("any");
+        report.Fix.MaxHeight = maxHeight;
         report.FixPlan = Planner.Make(f, report.Fix, caps);
         // The verb agrees with the count: one fixable finding gives "causes" and any other count
         // gives "cause".

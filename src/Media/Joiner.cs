@@ -70,13 +70,14 @@ public static class Joiner
             // The list names every file; a quote in a name is closed, escaped and opened again.
             var list = Path.Combine(tmpDir, "join.txt");
             File.WriteAllLines(list, files.Select(f => "file '" + Path.GetFullPath(f.Path).Replace("'", @"'\''") + "'"));
-            args.AddRange(["-protocol_whitelist", "file,pipe", "-f", "concat", "-safe", "0", "-i", list, "-map", "0", "-c", "copy"]);
+            args.AddRange(["-protocol_whitelist", "file,pipe", "-f", "concat", "-safe", "0", "-i", list, "-map", "0", "-c", "copy", "-ignore_unknown"]);
         }
         else
         {
             // A format that cannot hold a made picture gives way to MP4, as the Join page says.
             if (first.HasVideo && (spec.AudioOnly || spec.Animated)) spec = Containers.Get("mp4");
             var target = Target.ForFormat(spec.Key);
+            target.Hardware = Core.Session.Data.LoadSettings().Hardware;
             args.AddRange(["-protocol_whitelist", "file,pipe"]);
             foreach (var f in files) args.AddRange(["-i", f.Path]);
 
@@ -103,7 +104,11 @@ public static class Joiner
             var graph = new List<string>();
             var inputs = "";
             var fps = v != null && v.Fps > 0 ? v.Fps : 25;
+            // The engine turns a sideways picture upright as it decodes it, so the size is the one shown.
+            var (w, h) = v == null ? (0, 0) : (Planner.ShownWidth(v), Planner.ShownHeight(v));
             var layout = a == null ? "" : a.Layout.Length > 0 ? a.Layout : a.Channels == 1 ? "mono" : "stereo";
+            // Opus takes no "(side)" layout, as in Builder.AudioFilter.
+            if (sound?.Family == "opus") layout = layout.Replace("(side)", "");
             for (var i = 0; i < files.Count; i++)
             {
                 var f = files[i];
@@ -111,9 +116,9 @@ public static class Joiner
                 if (video != null)
                 {
                     var fit = string.Create(CultureInfo.InvariantCulture,
-                        $"scale={v!.Width}:{v.Height}:force_original_aspect_ratio=decrease,pad={v.Width}:{v.Height}:(ow-iw)/2:(oh-ih)/2,setsar=1,fps={fps:0.###},format={Builder.PixFmt(video)}");
+                        $"scale={w}:{h}:force_original_aspect_ratio=decrease,pad={w}:{h}:(ow-iw)/2:(oh-ih)/2,setsar=1,fps={fps:0.###},format={Builder.PixFmt(video)}");
                     graph.Add(f.HasVideo ? $"[{i}:v:0]{fit}[v{i}]"
-                        : string.Create(CultureInfo.InvariantCulture, $"color=c=black:s={v.Width}x{v.Height}:r={fps:0.###}:d={length},{fit}[v{i}]"));
+                        : string.Create(CultureInfo.InvariantCulture, $"color=c=black:s={w}x{h}:r={fps:0.###}:d={length},{fit}[v{i}]"));
                     inputs += $"[v{i}]";
                 }
                 if (sound != null)

@@ -88,7 +88,9 @@ public static class Planner
         if (file.Error != null) return Refuse(plan, file.Error);
 
         var subs = file.Of(Kind.Subtitle).ToList();
-        if (t.Subtitles == "burn" && spec.Video.Length > 0)
+        // A picture kept as it is cannot have subtitles drawn into it.
+        var pictureKept = t.Video == "copy" && !spec.Animated;
+        if (t.Subtitles == "burn" && spec.Video.Length > 0 && !pictureKept)
             plan.BurnSub = t.BurnTrack > 0
                 ? subs.FirstOrDefault(s => s.Ordinal + 1 == t.BurnTrack)
                 : subs.FirstOrDefault(s => s.Forced) ?? subs.FirstOrDefault();
@@ -126,7 +128,11 @@ public static class Planner
             }
             else
             {
-                var family = spec.Animated ? spec.Key : Family(t.Video, spec.VideoPrefer, t.VideoOk, caps, t.Hardware);
+                // A picture made again for a reason other than its family keeps its family where this PC makes it.
+                var own = Containers.FamilyOf(v.Codec);
+                var family = spec.Animated ? spec.Key
+                    : holds && Wanted(v.Codec, t, true) && Encoder(own, caps, t.Hardware) != null ? own
+                    : Family(t.Video, spec.VideoPrefer, t.VideoOk, caps, t.Hardware);
                 var encoder = Encoder(family, caps, t.Hardware);
                 if (encoder == null) return Refuse(plan, CannotMake(family));
                 var keepHdr = v.Hdr && t.Hdr != "sdr" && !t.Need8Bit && TenBitCapable(encoder);
@@ -198,7 +204,9 @@ public static class Planner
         // Subtitles.
         if (t.Subtitles == "burn")
         {
-            if (plan.BurnSub == null && !spec.AudioOnly) plan.Notes.Add("There are no subtitles to burn in.");
+            if (pictureKept && v != null && subs.Count > 0)
+                plan.Notes.Add("The subtitles cannot be burned in: the picture is kept as it is.");
+            else if (plan.BurnSub == null && !spec.AudioOnly) plan.Notes.Add("There are no subtitles to burn in.");
         }
         else if (subs.Count > 0 && (t.Subtitles == "none" || !spec.Subtitles))
             plan.Notes.Add(t.Subtitles == "none" ? "The subtitles are left out, as asked."
@@ -253,11 +261,15 @@ public static class Planner
         return plan;
     }
 
-    /// <summary>Whether the codec is one the target keeps: under "auto" one its goal lists (any, when it lists none), else the one asked for.</summary>
+    /// <summary>
+    /// Whether the codec is one the target keeps: under "auto" one its goal lists of those the format
+    /// holds (any, when that leaves none), else the one asked for.
+    /// </summary>
     static bool Wanted(string codec, Target t, bool video)
     {
-        var (asked, ok) = video ? (t.Video, t.VideoOk) : (t.Audio, t.AudioOk);
-        return asked == "auto" ? ok.Count == 0 || ok.Any(f => Containers.IsFamily(codec, f)) : Containers.IsFamily(codec, asked);
+        var (asked, ok, held) = video ? (t.Video, t.VideoOk, t.Spec.Video) : (t.Audio, t.AudioOk, t.Spec.Audio);
+        var fits = ok.Where(f => held.Any(c => Containers.IsFamily(c, f))).ToList();
+        return asked == "auto" ? fits.Count == 0 || fits.Any(f => Containers.IsFamily(codec, f)) : Containers.IsFamily(codec, asked);
     }
 
     /// <summary>The channels written: MP3, and Windows' AAC encoder where it takes no 5.1, hold two at most.</summary>

@@ -62,6 +62,7 @@ public sealed class TrimPage : PageBase, IDropTarget
 
         var t = ToolHelp.KeepFormat(f);
         t.Name = "Trim";
+        t.Hardware = Session.Data.LoadSettings().Hardware;
         (t.Start, t.End, t.Cut) = (start, Math.Min(end, f.Duration), _cut);
         var plan = Planner.Make(f, t, Capabilities.Get());
         if (plan.Kind == PlanKind.Refused) return (null, plan.Refusal);
