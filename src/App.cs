@@ -41,6 +41,8 @@ public sealed class App : Application
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(15));
         border.SetValue(Border.PaddingProperty, new Thickness(14, 6, 14, 6));
         border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+        // The gap is the template's, since a Margin set on the button stands over a style's.
+        border.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0));
         border.SetBinding(Border.BorderBrushProperty, Of(Kit.Line));
         border.SetBinding(Border.BackgroundProperty, Of(Kit.Panel));
         var content = new FrameworkElementFactory(typeof(ContentPresenter));
@@ -56,7 +58,6 @@ public sealed class App : Application
         style.Setters.Add(new Setter(Control.TemplateProperty, template));
         style.Setters.Add(new Setter(Control.ForegroundProperty, Of(Kit.Fg)));
         style.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
-        style.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0)));
         return style;
     }
 

@@ -67,6 +67,10 @@ public sealed class MainWindow : Window
         _shown = Convert;
         Show(Convert);
         Licensing.Changed += () => Dispatcher.BeginInvoke(Follow);
+        // The queue reads the licence again before each job, so a trial that ends while Morph is open shows here.
+        Work.Changed += Follow;
+        // Nothing goes on converting once the window has gone.
+        Closed += (_, _) => Work.CancelAll();
         Follow();
     }
 
@@ -115,7 +119,7 @@ public sealed class MainWindow : Window
                 case "--preset" when i + 1 < args.Length: preset = args[++i]; break;
                 case "--stage" when i + 1 < args.Length: stage = args[++i]; break;
                 case "--data" or "--theme": i++; break;
-                default: if (!args[i].StartsWith("--", StringComparison.Ordinal)) paths.Add(args[i]); break;
+                default: if (!args[i].StartsWith("--", StringComparison.Ordinal)) paths.Add(Path.GetFullPath(args[i])); break;
             }
 
         if (stage != null && Directory.Exists(stage))

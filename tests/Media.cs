@@ -16,6 +16,8 @@ public static class Media
     {
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("MORPH_DATA_DIR", Path.Combine(Dir, "data"));
+        // The trial's start is also kept for the user, where no data folder moves it; here that is a fresh user's too.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "user"));
     }
 
     /// <summary>Makes name in a fresh folder from the ffmpeg arguments given between the inputs and the output.</summary>

@@ -78,6 +78,8 @@ public sealed class Runner : StackPanel
     public Runner()
     {
         _stop.Click += (_, _) => _converter?.Cancel();
+        // Closing the window ends the application, and a run stops with it.
+        Application.Current.Exit += (_, _) => _converter?.Cancel();
         _meter.VerticalAlignment = VerticalAlignment.Center;
         var bar = Kit.Inline(10, _meter, _stop);
         bar.Visibility = Visibility.Collapsed;

@@ -1,6 +1,8 @@
 // A stand-in for the licence server's client, which cannot be had here. It reaches no server:
 // every key is refused, a refresh comes back Rejected, deactivation and updates fail as an
-// unreachable server would. The 14-day trial, kept in the folder it is given, is real.
+// unreachable server would. The 14-day trial is real: its first start is kept in the folder it is
+// given and once more for the user under the local application data folder, which no setting
+// moves, and the earliest start counts.
 using System.Globalization;
 
 namespace Mint.Client;
@@ -31,8 +33,12 @@ public sealed class MintClient(string folder)
 {
     public const int TrialDays = 14;
 
-    // The first status ever asked for writes the trial's start here.
-    private string TrialFile => Path.Combine(folder, "trial");
+    // The first status ever asked for writes the trial's start in both places.
+    private string[] TrialFiles =>
+    [
+        Path.Combine(folder, "trial"),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Mint", "trial"),
+    ];
 
     public LicenceStatus Status
     {
@@ -41,11 +47,18 @@ public sealed class MintClient(string folder)
             Directory.CreateDirectory(folder);
             // A licence file cannot be verified without the server, so it is ignored.
             var rejected = Directory.EnumerateFiles(folder, "licence*").Any();
-            if (!File.Exists(TrialFile))
-                File.WriteAllText(TrialFile, DateTimeOffset.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+            var starts = new List<DateTimeOffset?>();
+            foreach (var file in TrialFiles)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                if (!File.Exists(file))
+                    File.WriteAllText(file, DateTimeOffset.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+                starts.Add(DateTimeOffset.TryParse(File.ReadAllText(file).Trim(), CultureInfo.InvariantCulture,
+                    DateTimeStyles.RoundtripKind, out var start) ? start : null);
+            }
             // An unreadable start, or one in the future, ends the trial rather than starting it again.
-            var used = DateTimeOffset.TryParse(File.ReadAllText(TrialFile).Trim(), CultureInfo.InvariantCulture,
-                DateTimeStyles.RoundtripKind, out var start) ? DateTimeOffset.UtcNow - start : TimeSpan.MinValue;
+            var now = DateTimeOffset.UtcNow;
+            var used = starts.Any(s => s == null || s > now) ? TimeSpan.MinValue : now - starts.Min()!.Value;
             if (used < TimeSpan.Zero || used >= TimeSpan.FromDays(TrialDays))
                 return new(LicenceState.TrialEnded, false, "The free trial has ended.", null, rejected);
             var left = (int)Math.Ceiling(TrialDays - used.TotalDays);
