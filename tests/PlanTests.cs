@@ -72,6 +72,18 @@ public class PlanTests
     }
 
     [Fact]
+    public void A_cut_flac_file_gets_its_own_length()
+    {
+        var f = Media.Read(Media.Make("song.flac", [.. Media.Sound(5), "-c:a", "flac"]));
+        var t = Target.ForFormat(Joiner.SpecFor(f).Key);
+        (t.Start, t.End, t.Cut) = (1, 2.5, "clean");
+        var (job, _, result) = Convert(f.Path, t);
+        Assert.Contains("its length written again", job.Plan.Lines.Single());
+        Assert.Equal("flac", result.Streams.Single().Codec);
+        Assert.InRange(result.Duration, 1.4, 1.6);
+    }
+
+    [Fact]
     public void Queued_files_never_aim_at_the_same_result_or_overwrite_unasked()
     {
         var source = Media.Video("clip.mkv", "libx264", "libmp3lame");

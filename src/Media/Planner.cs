@@ -179,6 +179,8 @@ public static class Planner
                 if ((t.Channels == "mono" && a.Channels != 1) || (t.Channels == "stereo" && a.Channels != 2))
                     why.Add(t.Channels + " was asked for");
                 if (t.SampleRate > 0 && a.SampleRate != t.SampleRate) why.Add($"{t.SampleRate / 1000.0:0.#} kHz was asked for");
+                // Copied FLAC keeps the source's header, which holds the whole file's length.
+                if (t.Trimmed && a.Codec == "flac" && spec.Key == "flac") why.Add("a cut FLAC file needs its length written again");
             }
             var sp = new StreamPlan { Src = a, Channels = a.Channels, Family = Containers.FamilyOf(a.Codec), Default = a == preferred };
             if (why.Count == 0)
