@@ -58,8 +58,8 @@ public sealed class MintClient(string folder)
             }
             // An unreadable start, or one in the future, ends the trial rather than starting it again.
             var now = DateTimeOffset.UtcNow;
-            var used = starts.Any(s => s == null || s > now) ? TimeSpan.MinValue : now - starts.Min()!.Value;
-            if (used < TimeSpan.Zero || used >= TimeSpan.FromDays(TrialDays))
+            var used = starts.Any(s => s == null || s > now) ? TimeSpan.MaxValue : now - starts.Min()!.Value;
+            if (used >= TimeSpan.FromDays(TrialDays))
                 return new(LicenceState.TrialEnded, false, "The free trial has ended.", null, rejected);
             var left = (int)Math.Ceiling(TrialDays - used.TotalDays);
             return new(LicenceState.Trial, true, left == 1 ? "1 day of the free trial is left." : $"{left} days of the free trial are left.", null, rejected);
