@@ -100,6 +100,17 @@ public class ToolTests
     }
 
     [Fact]
+    public void A_flac_file_is_split_into_parts_of_their_own_length()
+    {
+        var f = Media.Read(Media.Make("song.flac", [.. Media.Sound(5), "-c:a", "flac"]));
+        var (outcome, parts) = ToolRun.Split(f, new SplitSpec { Mode = "time", Seconds = 2 }, Path.Combine(Media.Dir, "song parts"), new Converter());
+        Assert.True(outcome.Ok, outcome.Message);
+        Assert.Equal(3, parts.Count);
+        Assert.All(parts, p => Assert.Equal("flac", Media.Read(p).Streams.Single().Codec));
+        Assert.InRange(parts.Sum(p => Media.Read(p).Duration), 4.8, 5.2);
+    }
+
+    [Fact]
     public void Split_by_size_keeps_each_part_under_it()
     {
         var f = Media.Read(Clip("big.mkv", 10));

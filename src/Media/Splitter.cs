@@ -10,7 +10,10 @@ public sealed class SplitSpec
     public long MaxBytes;
 }
 
-/// <summary>Cuts one file into parts without re-encoding, each part starting where the picture can be cut cleanly.</summary>
+/// <summary>
+/// Cuts one file into parts without re-encoding, each part starting where the picture can be cut cleanly.
+/// A FLAC file's sound is made again as FLAC, which loses nothing.
+/// </summary>
 public static class Splitter
 {
     /// <summary>The parts keep the file's own format.</summary>
@@ -38,16 +41,35 @@ public static class Splitter
 
     /// <summary>
     /// The engine's arguments that cut the whole file into parts named by the template (%03d is
-    /// the part's number), every stream copied.
+    /// the part's number), every stream copied but a FLAC file's sound.
     /// </summary>
     public static List<string> Build(MediaFile f, SplitSpec s, string template, double aim)
     {
         List<string> args =
         [
             "-hide_banner", "-y", "-v", "warning", "-stats_period", "0.5", "-progress", "pipe:1", "-nostats",
-            "-protocol_whitelist", "file,pipe", "-i", f.Path, "-map", "0", "-c", "copy",
-            "-f", "segment", "-segment_format", SpecFor(f).Muxer, "-reset_timestamps", "1",
+            "-protocol_whitelist", "file,pipe", "-i", f.Path,
         ];
+        if (SpecFor(f).Key == "flac")
+        {
+            // A FLAC file's header holds its length, and through the segment output every part keeps
+            // a wrong one; so each part is an output of its own, with its sound made again.
+            var every = s.Mode == "size" ? SecondsForSize(f, s.MaxBytes, aim) : s.Seconds;
+            List<double> starts = s.Mode == "chapters"
+                ? [0, .. f.Chapters.Skip(1).Select(c => c.Start)]
+                : [.. Enumerable.Range(0, (int)Math.Ceiling(f.Duration / every)).Select(i => i * every)];
+            // A plain output reads no %03d, so the part's number goes in its place and a doubled % is undone.
+            var at = template.LastIndexOf("%03d", StringComparison.Ordinal);
+            for (var i = 0; i < starts.Count; i++)
+            {
+                args.AddRange(["-map", "0", "-ss", starts[i].ToString("0.###", CultureInfo.InvariantCulture)]);
+                if (i + 1 < starts.Count) args.AddRange(["-t", (starts[i + 1] - starts[i]).ToString("0.###", CultureInfo.InvariantCulture)]);
+                args.AddRange(["-c", "copy", "-c:a", "flac", "-f", SpecFor(f).Muxer,
+                    template[..at].Replace("%%", "%") + i.ToString("000", CultureInfo.InvariantCulture) + template[(at + 4)..]]);
+            }
+            return args;
+        }
+        args.AddRange(["-map", "0", "-c", "copy", "-f", "segment", "-segment_format", SpecFor(f).Muxer, "-reset_timestamps", "1"]);
         if (s.Mode == "chapters")
             args.AddRange(["-segment_times", string.Join(",", f.Chapters.Skip(1).Select(c => c.Start.ToString("0.###", CultureInfo.InvariantCulture)))]);
         else
