@@ -45,12 +45,13 @@ public static class Splitter
     /// </summary>
     public static List<string> Build(MediaFile f, SplitSpec s, string template, double aim)
     {
+        var spec = SpecFor(f);
         List<string> args =
         [
             "-hide_banner", "-y", "-v", "warning", "-stats_period", "0.5", "-progress", "pipe:1", "-nostats",
             "-protocol_whitelist", "file,pipe", "-i", f.Path,
         ];
-        if (SpecFor(f).Key == "flac")
+        if (spec.Key == "flac")
         {
             // A FLAC file's header holds its length, and through the segment output every part keeps
             // a wrong one; so each part is an output of its own, with its sound made again.
@@ -64,12 +65,12 @@ public static class Splitter
             {
                 args.AddRange(["-map", "0", "-ss", starts[i].ToString("0.###", CultureInfo.InvariantCulture)]);
                 if (i + 1 < starts.Count) args.AddRange(["-t", (starts[i + 1] - starts[i]).ToString("0.###", CultureInfo.InvariantCulture)]);
-                args.AddRange(["-c", "copy", "-c:a", "flac", "-f", SpecFor(f).Muxer,
+                args.AddRange(["-c", "copy", "-c:a", "flac", "-f", spec.Muxer,
                     template[..at].Replace("%%", "%") + i.ToString("000", CultureInfo.InvariantCulture) + template[(at + 4)..]]);
             }
             return args;
         }
-        args.AddRange(["-map", "0", "-c", "copy", "-f", "segment", "-segment_format", SpecFor(f).Muxer, "-reset_timestamps", "1"]);
+        args.AddRange(["-map", "0", "-c", "copy", "-f", "segment", "-segment_format", spec.Muxer, "-reset_timestamps", "1"]);
         if (s.Mode == "chapters")
             args.AddRange(["-segment_times", string.Join(",", f.Chapters.Skip(1).Select(c => c.Start.ToString("0.###", CultureInfo.InvariantCulture)))]);
         else
