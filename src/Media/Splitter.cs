@@ -51,11 +51,11 @@ public static class Splitter
             "-hide_banner", "-y", "-v", "warning", "-stats_period", "0.5", "-progress", "pipe:1", "-nostats",
             "-protocol_whitelist", "file,pipe", "-i", f.Path,
         ];
+        var every = s.Mode == "size" ? SecondsForSize(f, s.MaxBytes, aim) : s.Seconds;
         if (spec.Key == "flac")
         {
             // A FLAC file's header holds its length, and through the segment output every part keeps
             // a wrong one; so each part is an output of its own, with its sound made again.
-            var every = s.Mode == "size" ? SecondsForSize(f, s.MaxBytes, aim) : s.Seconds;
             List<double> starts = s.Mode == "chapters"
                 ? [0, .. f.Chapters.Skip(1).Select(c => c.Start)]
                 : [.. Enumerable.Range(0, (int)Math.Ceiling(f.Duration / every)).Select(i => i * every)];
@@ -74,7 +74,7 @@ public static class Splitter
         if (s.Mode == "chapters")
             args.AddRange(["-segment_times", string.Join(",", f.Chapters.Skip(1).Select(c => c.Start.ToString("0.###", CultureInfo.InvariantCulture)))]);
         else
-            args.AddRange(["-segment_time", (s.Mode == "size" ? SecondsForSize(f, s.MaxBytes, aim) : s.Seconds).ToString("0.###", CultureInfo.InvariantCulture)]);
+            args.AddRange(["-segment_time", every.ToString("0.###", CultureInfo.InvariantCulture)]);
         args.Add(template);
         return args;
     }
