@@ -175,11 +175,11 @@ public sealed class TagsPage : PageBase, IDropTarget
                 {
                     string v = box.Text.Trim();
                     // With one file a field is written only when it differs from the file's own
-                    // value, so clearing it writes an empty tag that removes it; a year like
-                    // "2019" against a stored date "2019-05-02" counts as unchanged so the full
-                    // date is kept. In a batch only non-empty fields are written.
-                    if (one ? v != f.Tag(key) && !(key == "date" && f.Tag(key).StartsWith(v, StringComparison.Ordinal) && v.Length >= 4)
-                            : v.Length > 0)
+                    // value, so clearing it writes an empty tag that removes it. In a batch only
+                    // non-empty fields are written. Either way a year like "2019" against a
+                    // stored date "2019-05-02" counts as unchanged so the full date is kept.
+                    if ((one ? v != f.Tag(key) : v.Length > 0)
+                            && !(key == "date" && f.Tag(key).StartsWith(v, StringComparison.Ordinal) && v.Length >= 4))
                         tags[key] = v;
                 }
                 Part("title", _title); Part("artist", _artist); Part("album", _album); Part("date", _year);
