@@ -146,9 +146,11 @@ public sealed class Converter
             if (File.Exists(job.Output) && !job.Overwrite)
                 return new Outcome(false, Path.GetFileName(job.Output) + " is already there, and Morph does not overwrite files without being told to.");
 
-            // room for it, up front, so a conversion does not fail two thirds of the way in
+            // room for it, up front, so a conversion does not fail two thirds of the way in; a
+            // network share (\\server\share) is no drive to DriveInfo, so its room is not checked
             var needed = (long)(plan.File.Size * (plan.Kind == PlanKind.Instant ? 1.05 : 0.2));
-            var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(job.Output)));
+            var root = Path.GetPathRoot(Path.GetFullPath(job.Output));
+            var drive = root.StartsWith(@"\\") ? null : new DriveInfo(root);
             if (drive is { IsReady: true } && drive.AvailableFreeSpace < needed)
                 return new Outcome(false, $"There is not enough room on {drive.Name} for the result (about {Fmt.Size(needed)} needed).");
 
