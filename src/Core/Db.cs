@@ -90,12 +90,16 @@ CREATE TABLE IF NOT EXISTS history (id INTEGER PRIMARY KEY AUTOINCREMENT, ts INT
     public Settings LoadSettings() => GetState<Settings>("settings") ?? new Settings();
     public void SaveSettings(Settings s) => SetState("settings", s);
 
-    /// <summary>Reads Settings, changes it and writes it back.</summary>
+    /// <summary>Reads Settings, changes it and writes it back, under the lock so that two
+    /// changes at once cannot each write over the other.</summary>
     public void Change(Action<Settings> change)
     {
-        var s = LoadSettings();
-        change(s);
-        SaveSettings(s);
+        lock (_gate)
+        {
+            var s = LoadSettings();
+            change(s);
+            SaveSettings(s);
+        }
     }
 
     public List<Preset> Presets()

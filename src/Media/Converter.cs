@@ -367,6 +367,9 @@ public sealed class Converter
         // Published under the lock so pause, resume and cancel see the running process.
         lock (_gate)
             _process = p;
+        // A cancel between the check above and this point found no process to stop, so it is
+        // passed on now.
+        if (_cancel) Cancel();
 
         var err = new StringBuilder();
         p.ErrorDataReceived += (_, e) =>

@@ -154,7 +154,7 @@ public static class Doctor
             // sample aspect cannot hide a large picture. For example, a 2160×3840 portrait clip
             // has a larger side of 3840, which counts as 4K but not above it.
             int shownH = Planner.ShownHeight(v), shownW = Planner.ShownWidth(v);
-            // Above 4096 on the larger side is marked fixable; between 1921 and 4096 is only a
+            // Above 4096 on the larger side is marked fixable; between 3840 and 4096 is only a
             // note, since the plan keeps the size.
             if (Math.Max(shownH, shownW) > 4096)
             {
@@ -162,7 +162,7 @@ public static class Doctor
                 // The fix brings it down to 4K: 2160 high when it is wider than tall, 3840 when taller.
                 maxHeight = shownH > shownW ? 3840 : 2160;
             }
-            else if (Math.Max(shownH, shownW) > 1920)
+            else if (Math.Max(shownH, shownW) >= 3840)
                 facts.Add(new Finding("Video", $"{v.Width}×{v.Height} (4K)", "Older phones, older TVs and slow computers stutter on 4K or refuse it. Morph keeps the size unless you ask for a smaller one.", false));
             // The limit of 61 rather than 60 leaves room for rates like 59.94 and 60 to pass
             // without a note.

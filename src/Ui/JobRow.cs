@@ -124,7 +124,7 @@ public sealed class JobRow : DC.Border
         // Reordering and per-file settings apply only to jobs that have not started yet.
         _up.Visibility = _down.Visibility = waiting ? DW.Visibility.Visible : DW.Visibility.Collapsed;
         _own.Visibility = waiting && !refused ? DW.Visibility.Visible : DW.Visibility.Collapsed;
-        _show.Visibility = job.State == JobState.Done ? DW.Visibility.Visible : DW.Visibility.Collapsed;
+        _show.Visibility = job.State is JobState.Done or JobState.Failed ? DW.Visibility.Visible : DW.Visibility.Collapsed;
         // A running or paused job cannot be removed; it has to finish or stop first.
         _remove.Visibility = working ? DW.Visibility.Collapsed : DW.Visibility.Visible;
     }

@@ -58,12 +58,13 @@ public sealed class PresetsPage : PageBase
                     // flag is not updated and the note shows the error.
                     if (pinned) SendTo.Remove(p.Name); else SendTo.Create(p.Name);
                     Session.Data.SetPinned(p.Id, !pinned);
+                    _note.Foreground = Kit.Good;
                     _note.Text = pinned ? $"\"{p.Name}\" was taken off the Send to menu."
                                         : $"\"Morph - {p.Name}\" is now in Explorer's Send to menu.";
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException
                                               or System.Runtime.InteropServices.COMException)
-                { _note.Text = "The Send to menu could not be changed: " + e.Message; }
+                { _note.Foreground = Kit.Bad; _note.Text = "The Send to menu could not be changed: " + e.Message; }
                 // The list is rebuilt after every attempt, success or failure, so labels reflect
                 // the real Send to state.
                 Refresh();
