@@ -7,8 +7,6 @@ using Mint.Client;
 using DC = System.Windows.Controls;
 using DI = System.Windows.Input;
 using DW = System.Windows;
-using VM = System.Windows.Media;
-using Brushes = Morph.Ui.Kit;
 
 namespace Morph;
 
@@ -19,21 +17,21 @@ namespace Morph;
 /// </summary>
 public sealed class TrialEndedScreen : DC.Grid
 {
-    readonly DC.TextBlock _title = Brushes.T("", 24, bold: true, centre: true);
-    readonly DC.TextBlock _message = Brushes.T("", 14, Brushes.Dim, centre: true);
-    readonly DC.TextBlock _note = Brushes.T("", 13, Brushes.Bad, centre: true);
+    readonly DC.TextBlock _title = Kit.T("", 24, bold: true, centre: true);
+    readonly DC.TextBlock _message = Kit.T("", 14, Kit.Dim, centre: true);
+    readonly DC.TextBlock _note = Kit.T("", 13, Kit.Bad, centre: true);
     readonly DC.TextBox _key = new() { Width = 340, TextAlignment = DW.TextAlignment.Left, CharacterCasing = DC.CharacterCasing.Upper, FontSize = 14 };
     readonly DC.Button _activate = new() { Content = "Enter licence key", Margin = new DW.Thickness(10, 0, 0, 0) };
-    readonly DC.Button _buy = Brushes.Ghost("Buy a licence");
-    readonly DC.Button _check = Brushes.Ghost("Check my licence again");
-    readonly DC.Button _folder = Brushes.Ghost("Open my last output folder");
-    readonly DC.Button _export = Brushes.Ghost("Export my presets");
+    readonly DC.Button _buy = Kit.Ghost("Buy a licence");
+    readonly DC.Button _check = Kit.Ghost("Check my licence again");
+    readonly DC.Button _folder = Kit.Ghost("Open my last output folder");
+    readonly DC.Button _export = Kit.Ghost("Export my presets");
     bool _busy;
 
 
     public TrialEndedScreen()
     {
-        Background = Brushes.Bg;
+        Background = Kit.Bg;
         _message.TextAlignment = _note.TextAlignment = _title.TextAlignment = DW.TextAlignment.Center;
         _note.Visibility = DW.Visibility.Collapsed;
         _buy.Margin = new DW.Thickness(10, 0, 0, 0); _buy.FontSize = 13;
@@ -60,18 +58,18 @@ public sealed class TrialEndedScreen : DC.Grid
         var logo = MainWindow.Logo(56);
         logo.HorizontalAlignment = DW.HorizontalAlignment.Center;
 
-        var key = Brushes.Inline(0, _key, _activate, _buy);
+        var key = Kit.Inline(0, _key, _activate, _buy);
         key.HorizontalAlignment = DW.HorizontalAlignment.Center;
 
-        var detail = Brushes.T("Every file Morph made for you is an ordinary video or audio file: it plays anywhere, and it is yours. "
+        var detail = Kit.T("Every file Morph made for you is an ordinary video or audio file: it plays anywhere, and it is yours. "
             + "Your presets and history are kept, and are there again as soon as a key is entered. "
-            + "Until then these two things still work:", 12.5, Brushes.Faint, centre: true);
+            + "Until then these two things still work:", 12.5, Kit.Faint, centre: true);
         detail.TextAlignment = DW.TextAlignment.Center;
 
-        var aside = Brushes.Inline(10, _folder, _export);
+        var aside = Kit.Inline(10, _folder, _export);
         aside.HorizontalAlignment = DW.HorizontalAlignment.Center;
 
-        var card = Brushes.Card(Brushes.Stack(16, logo, _title, _message, key, _note, _check, detail, aside), 36);
+        var card = Kit.Card(Kit.Stack(16, logo, _title, _message, key, _note, _check, detail, aside), 36);
         card.MaxWidth = 780; card.VerticalAlignment = DW.VerticalAlignment.Center; card.Margin = new DW.Thickness(30);
         Children.Add(card);
     }
@@ -104,7 +102,7 @@ public sealed class TrialEndedScreen : DC.Grid
     void Say(string text, bool good = false)
     {
         _note.Text = text;
-        _note.Foreground = good ? Brushes.Good : Brushes.Bad;
+        _note.Foreground = good ? Kit.Good : Kit.Bad;
         // An empty text hides the note, so Say("") is how an earlier message is cleared.
         _note.Visibility = text.Length == 0 ? DW.Visibility.Collapsed : DW.Visibility.Visible;
     }

@@ -5,7 +5,7 @@ namespace Morph.Media;
 /// <summary>
 /// One record per output container: what it is called, what it can hold, and what
 /// the user is most likely to want inside it when they pick it with "let Morph
-/// choose". Pure data - no ffmpeg strings live here (that is <see cref="Ffmpeg"/>).
+/// choose". Pure data - no ffmpeg strings live here (that is <see cref="Builder"/>).
 /// </summary>
 /// <param name="Key">Stable id, also the preference value and job output container.</param>
 /// <param name="Label">The name shown to people - a container name.</param>

@@ -179,12 +179,12 @@ public sealed class Converter
                 {
                     job.Message = "Measuring loudness…";
                     changed?.Invoke();
-                    var done = RunEngine(Builder.MeasureLoudness(plan, sp), workDir, null, null);
+                    var pass = RunEngine(Builder.MeasureLoudness(plan, sp), workDir, null, null);
                     // A cancel during measuring is noticed only once each measuring pass has
                     // ended.
                     if (_cancel)
                         return new Outcome(false, "Stopped.", Cancelled: true);
-                    var loud = ParseLoudness(done.Error);
+                    var loud = ParseLoudness(pass.Error);
                     // A stream whose report cannot be read is left out, and the conversion goes on
                     // without a measurement for it.
                     if (loud != null)
@@ -279,7 +279,7 @@ public sealed class Converter
 
             // the original out of the way only once the result is written and checked, and
             // only when the result is a different file; it goes to the Recycle Bin
-            var done2 = plan.Headline;
+            var message = plan.Headline;
             // When the result already sits at the original's path, recycling the original would
             // throw the result away.
             if (job.ReplaceOriginal && !string.Equals(Path.GetFullPath(job.Output),
@@ -300,13 +300,13 @@ public sealed class Converter
                         File.Move(job.Output, wanted);
                         job.Output = wanted;
                     }
-                    done2 += ". The original is in the Recycle Bin.";
+                    message += ". The original is in the Recycle Bin.";
                 }
                 else
-                    done2 += ". The original could not be moved to the Recycle Bin and was left where it is.";
+                    message += ". The original could not be moved to the Recycle Bin and was left where it is.";
             }
             job.Seconds = watch.Elapsed.TotalSeconds;
-            return new Outcome(true, done2, job.Output);
+            return new Outcome(true, message, job.Output);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or Win32Exception)
         {

@@ -55,9 +55,9 @@ public static class Planner
                            .Select(Containers.FamilyLabel)) + " sound";
             return spec.Label + " cannot hold " + name;
         }
-        // When no goal matches, the default tuple gives a null Item2, which becomes "" and sends
+        // When no goal matches, the default tuple gives a null Title, which becomes "" and sends
         // the answer to the "you asked for" wording below.
-        var fit = Target.Goals.FirstOrDefault(g => g.Item1 == t.Goal).Item2 ?? "";
+        var fit = Target.Goals.FirstOrDefault(g => g.Key == t.Goal).Title ?? "";
         var okList = video ? t.VideoOk : t.AudioOk;
         // The preset wording is used only for "auto", with a non-empty list and a known goal;
         // otherwise the person's own choice is named back to them.
@@ -549,10 +549,10 @@ public static class Probe
                 file.Streams.Any(s => s.Tag is "encv" or "enca" or "drms" or "drmi" or "enct" or "encs"))
                 file.Drm = "Its tracks are stored encrypted.";
         }
-        catch(Exception es) when(es is IOException or UnauthorizedAccessException
+        catch(Exception e) when(e is IOException or UnauthorizedAccessException
                              or System.Text.Json.JsonException or InvalidOperationException)
         {
-            file.Error = es.Message;
+            file.Error = e.Message;
         }
         return file;
     }

@@ -240,7 +240,7 @@ public sealed class ConvertPage : PageBase, IDropTarget
         _folder.Text = settings.OutputMode == "folder" ? settings.OutputFolder : "";
         _folder.ToolTip = "Click to choose another folder";
         _folder.Visibility = settings.OutputMode == "folder" ? Visibility.Visible : Visibility.Collapsed;
-        var description = Target.Goals.FirstOrDefault(g => g.Item1 == _target.Goal).Item3 ?? "";
+        var description = Target.Goals.FirstOrDefault(g => g.Key == _target.Goal).Describe ?? "";
 
         // The goal's own description is only true when every setting is where that
         // goal would have put it, so the moment the disclosure is used to change

@@ -2,10 +2,8 @@ using System.IO;
 using DC = System.Windows.Controls;
 using DI = System.Windows.Input;
 using DW = System.Windows;
-using VM = System.Windows.Media;
 using Morph.Core;
 using Morph.Media;
-using Brushes = Morph.Ui.Kit;
 
 namespace Morph.Ui;
 

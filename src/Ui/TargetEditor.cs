@@ -204,17 +204,17 @@ public sealed class TargetEditor : StackPanel
                 Kit.Field("Quality when re-encoding", quality),
                 Kit.Field("Height at most", height),
                 Kit.Field("Frames a second", fps));
-            var video_items = new List<UIElement> { row,
+            var videoItems = new List<UIElement> { row,
                 Kit.Field("HDR video", hdr, "HDR is kept untouched whenever the picture is copied. When it has " +
                     "to be re-encoded and cannot stay HDR, it is converted to standard range with tone " +
                     "mapping, and the plan says so.") };
             if (missing.Count > 0)
-                video_items.Add(Kit.T(string.Join(" and ", missing) +
+                videoItems.Add(Kit.T(string.Join(" and ", missing) +
                     " cannot be made on this PC: neither the graphics card nor Windows has a working encoder for " +
                     (missing.Count == 1 ? "it" : "them") + ", and Morph does not bring one. Files that already are " +
                     "in that format are still copied.", 12, Kit.Watch).At(0, 10, 0, 0));
 
-            Children.Add(Kit.Titled("Picture", Kit.Stack(12, video_items.ToArray())).At(0, 14, 0, 0));
+            Children.Add(Kit.Titled("Picture", Kit.Stack(12, videoItems.ToArray())).At(0, 14, 0, 0));
         }
 
         // ---- sound ------------------------------------------------------
@@ -255,13 +255,13 @@ public sealed class TargetEditor : StackPanel
         var list = new StackPanel();
         // In the queue-wide editor Source is null, so the track list is empty and the all-or-first
         // picker is shown. A file with a single soundtrack gets the same picker.
-        var audio_tracks = Source?.Of(Kind.Audio).ToList() ?? new List<StreamInfo>();
-        if (_perFile && audio_tracks.Count > 1)
+        var audioTracks = Source?.Of(Kind.Audio).ToList() ?? new List<StreamInfo>();
+        if (_perFile && audioTracks.Count > 1)
         {
             // Chosen by ticking a track, one file at a time — the queue-wide editor
             // cannot offer this, because its checkboxes would mean file one's
             // tracks and do nothing to the rest.
-            HashSet<int> chosen = _t.AudioTracks == "all" ? new HashSet<int>(audio_tracks.Select(a => a.Ordinal + 1))
+            HashSet<int> chosen = _t.AudioTracks == "all" ? new HashSet<int>(audioTracks.Select(a => a.Ordinal + 1))
                 : _t.AudioTracks == "first" ? new HashSet<int> { 1 }
                 : new HashSet<int>(_t.AudioTracks.Split(',').Select(p => int.TryParse(p.Trim(), out int n) ? n : 0).Where(n => n > 0));
             list.Children.Add(Kit.T("Soundtracks to keep, and the one players should start with", 12, Kit.Dim));
@@ -271,28 +271,28 @@ public sealed class TargetEditor : StackPanel
             // When no default has been chosen yet, the track the file marks as default is
             // pre-selected, or track 1 when none is marked. That choice is only a display;
             // DefaultAudio stays 0 until a radio is picked.
-            int to_default = _t.DefaultAudio > 0 ? _t.DefaultAudio : (audio_tracks.FirstOrDefault(a => a.Default)?.Ordinal ?? 0) + 1;
-            foreach (StreamInfo a in audio_tracks)
+            int toDefault = _t.DefaultAudio > 0 ? _t.DefaultAudio : (audioTracks.FirstOrDefault(a => a.Default)?.Ordinal ?? 0) + 1;
+            foreach (StreamInfo a in audioTracks)
             {
                 int n = a.Ordinal + 1;
                 var keep = Kit.Check($"{n}. {a.Describe()}", chosen.Contains(n));
-                var as_default = new RadioButton { Content = "default", GroupName = group,
-                    IsChecked = n == to_default, Foreground = Kit.Dim,
+                var asDefault = new RadioButton { Content = "default", GroupName = group,
+                    IsChecked = n == toDefault, Foreground = Kit.Dim,
                     VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
                 keep.Click += (_, _) =>
                 {
                     if (keep.IsChecked == true) chosen.Add(n); else chosen.Remove(n);
                     // Ticking every track is stored as "all", not as a full list. Unticking every
                     // track stores an empty string.
-                    _t.AudioTracks = chosen.Count == audio_tracks.Count ? "all" : string.Join(",", chosen.OrderBy(x => x));
+                    _t.AudioTracks = chosen.Count == audioTracks.Count ? "all" : string.Join(",", chosen.OrderBy(x => x));
                     Fire();
                 };
                 // Build creates the radio buttons while _building is set, so pre-checking one does
                 // not report an edit through this handler.
-                as_default.Checked += (_, _) => { _t.DefaultAudio = n; Fire(); };
+                asDefault.Checked += (_, _) => { _t.DefaultAudio = n; Fire(); };
                 // The box and its "default" radio belong to one another, one beside
                 // the other.
-                list.Children.Add(Kit.Inline(0, keep, as_default).At(0, 4, 0, 0));
+                list.Children.Add(Kit.Inline(0, keep, asDefault).At(0, 4, 0, 0));
             }
             if (spec.OneAudio)
                 list.Children.Add(Kit.T(spec.Label + " holds one soundtrack: the default one is used.", 12, Kit.Faint, italic: true).At(0, 6, 0, 0));
