@@ -93,7 +93,6 @@ public static class Builder
         // 300.
         var key = (int)System.Math.Clamp(System.Math.Round((t.Fps > 0 ? t.Fps : (v.Fps > 0 ? v.Fps : 30)) * 2), 12, 300);
         var gop = key.ToString(CultureInfo.InvariantCulture);
-        var hdr = sp.KeepHdr;
 
         // Video always goes to output index 0, since at most one video stream is encoded.
         var ve = new List<string> { "-c:v:0", enc };
@@ -101,8 +100,6 @@ public static class Builder
         {
             case "h264_nvenc":
             case "hevc_nvenc":
-                ve.AddRange(new[] { "-preset", "p5", "-rc", "vbr", "-cq", ((enc == "h264_nvenc" ? 19 : 22) + q * 4).ToString(), "-b:v", "0", "-g", gop });
-                break;
             case "av1_nvenc":
                 ve.AddRange(new[] { "-preset", "p5", "-rc", "vbr", "-cq", ((enc == "h264_nvenc" ? 19 : 22) + q * 4).ToString(), "-b:v", "0", "-g", gop });
                 break;
@@ -150,7 +147,7 @@ public static class Builder
             ve.AddRange(new[] { "-tag:v:0", "hvc1" });
         // When HDR is kept, the colour tags are written explicitly. Primaries and matrix default
         // to BT.2020 when the source does not name them.
-        if (hdr)
+        if (sp.KeepHdr)
             ve.AddRange(new[] { "-color_primaries", v.Primaries.Length > 0 ? v.Primaries : "bt2020",
                                 "-color_trc", v.Transfer,
                                 "-colorspace", v.Matrix.Length > 0 ? v.Matrix : "bt2020nc" });
@@ -343,7 +340,7 @@ public static class Builder
         var v = plan.Video;
         // This tracks where the next video-type output stream goes, so that cover art is tagged at
         // index 1 after a kept video stream and at 0 otherwise.
-        int outIndex = 0; // output stream index of the first kept audio stream
+        int outIndex = 0;
         if (v is not null && v.Act == Act.Copy)
         {
             args.AddRange(new[] { "-map", $"0:{v.Src.Index}", "-c:v:0", "copy" });

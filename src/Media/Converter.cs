@@ -428,20 +428,19 @@ public sealed class Converter
     /// <summary>What ffmpeg's output amounts to, as one sentence.</summary>
     public static string Explain(string error)
     {
-        string text = error;
-        if (text.Contains("No space left", StringComparison.OrdinalIgnoreCase))
+        if (error.Contains("No space left", StringComparison.OrdinalIgnoreCase))
             return "The disk filled up before the conversion finished.";
-        if (text.Contains("Permission denied", StringComparison.OrdinalIgnoreCase))
+        if (error.Contains("Permission denied", StringComparison.OrdinalIgnoreCase))
             return "Windows would not let Morph write there.";
-        if (text.Contains("Invalid data found", StringComparison.OrdinalIgnoreCase))
+        if (error.Contains("Invalid data found", StringComparison.OrdinalIgnoreCase))
             return "The file is damaged or incomplete, and could not be read through.";
-        if (text.Contains("moov atom not found", StringComparison.OrdinalIgnoreCase))
+        if (error.Contains("moov atom not found", StringComparison.OrdinalIgnoreCase))
             return "The file is incomplete: its index is missing.";
-        if (text.Contains("codec not currently supported in container", StringComparison.OrdinalIgnoreCase)
-            || text.Contains("Could not find tag for codec", StringComparison.OrdinalIgnoreCase))
+        if (error.Contains("codec not currently supported in container", StringComparison.OrdinalIgnoreCase)
+            || error.Contains("Could not find tag for codec", StringComparison.OrdinalIgnoreCase))
             return "This format cannot hold one of the tracks as it is after all. Choose MKV, or a preset that converts it.";
 
-        string last = text.Split('\n').Select(l => l.Trim())
+        string last = error.Split('\n').Select(l => l.Trim())
             .LastOrDefault(l => l.Length > 0 && !l.StartsWith("Conversion failed", StringComparison.Ordinal)
                                              && !l.StartsWith("Error opening output", StringComparison.Ordinal)) ?? "";
         // A leading "[name @ address] " tag is removed, leaving only ffmpeg's message.

@@ -268,7 +268,6 @@ public sealed class ConvertPage : PageBase, IDropTarget
 
     bool PickFolder()
     {
-        var parent = Session.Data.LoadSettings().OutputFolder;
         var picked = Kit.AskFolders("Folder to save results in", false);
         if (picked.Length == 0) return false;
         Session.Data.Change(x => { x.OutputFolder = picked[0]; x.OutputMode = "folder"; });

@@ -50,7 +50,7 @@ public sealed class Table : Grid
             // row of its own.
             Children.Add(new Border { Height = 1, Background = Kit.Line, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 0) });
             // span the line over the full width
-            Grid.SetColumnSpan(Children[^1] as UIElement, _cols.Length);
+            Grid.SetColumnSpan(Children[^1], _cols.Length);
         }
 
         if (rows.Count == 0)
@@ -73,13 +73,11 @@ public sealed class Table : Grid
             for (int c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
                 var s = rows[r][c];
-                bool numeric = false;
                 // A null from the tint callback falls back to the default: the first column
                 // bright, the rest dim.
                 var fg = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
-                var size = 12.5;
                 // Data rows are offset by one because row 0 is the header.
-                Add(Kit.T(s, size, fg, numeric: numeric), r + 1, c, 7, 0);
+                Add(Kit.T(s, 12.5, fg), r + 1, c, 7, 0);
             }
         }
     }

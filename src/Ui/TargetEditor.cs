@@ -158,8 +158,7 @@ public sealed class TargetEditor : StackPanel
             foreach (string fam in new[] { "h264", "hevc", "vp9", "av1", "vp8", "mpeg4", "dnxhr", "prores", "mjpeg" })
                 if (spec.Video.Any(c => Containers.IsFamily(c, fam)) && caps.Can(fam))
                     video.Add((Containers.FamilyLabel(fam) + (fam == "prores" ? "  (unofficial encoder)" : ""), fam));
-            string current = _t.Video;
-            ComboBox picture = Pick(video.ToArray(), current, v =>
+            ComboBox picture = Pick(video.ToArray(), _t.Video, v =>
             {
                 _t.Video = v;
                 // Forcing a re-encode means nothing when the picture is kept or left to "auto", so
@@ -171,7 +170,7 @@ public sealed class TargetEditor : StackPanel
             });
             var force = Kit.Check("Re-encode even when it already is this format", _t.ForceVideo);
             force.Click += (_, _) => { _t.ForceVideo = force.IsChecked == true; Fire(); };
-            ((UIElement)force).Visibility = _t.Video is "auto" or "copy" ? Visibility.Collapsed : Visibility.Visible;
+            force.Visibility = _t.Video is "auto" or "copy" ? Visibility.Collapsed : Visibility.Visible;
 
             ComboBox quality = Pick(new[]
             {
@@ -343,7 +342,7 @@ public sealed class TargetEditor : StackPanel
         meta.Click += (_, _) => { _t.Metadata = meta.IsChecked == true; Fire(); };
         var fast = Kit.Check("MP4 and MOV: put the index first, so the file starts playing while it downloads", _t.FastStart);
         fast.Click += (_, _) => { _t.FastStart = fast.IsChecked == true; Fire(); };
-        ((UIElement)fast).Visibility = spec.Key is "mp4" or "mov" or "m4a" ? Visibility.Visible : Visibility.Collapsed;
+        fast.Visibility = spec.Key is "mp4" or "mov" or "m4a" ? Visibility.Visible : Visibility.Collapsed;
 
         Children.Add(Kit.Titled("Details", Kit.Stack(4, chapters, meta, fast,
             Kit.T("The recording date, titles, track languages and the way a phone video is turned are always " +
