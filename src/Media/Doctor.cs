@@ -25,7 +25,7 @@ public static class Doctor
         {
             report.Verdict = "This file is copy-protected.";
             report.Findings.Add(new Finding("Protection", f.Drm,
-                "A protected file plays only in the apps of the store or service it came from. This file is copy-protected (DRM), so Morph cannot convert it and does not try to get around the protection.", false));
+                "A protected file plays only in the apps of the store or service it came from. " + Drm.Refusal, false));
             return report;
         }
 

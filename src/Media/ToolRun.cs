@@ -29,7 +29,7 @@ public static class ToolRun
             // The first file that is protected or failed stops the whole join, and the protection
             // check comes before the error check.
             if (f.Drm != null)
-                return (new(false, $"{f.Name}: This file is copy-protected (DRM), so Morph cannot convert it and does not try to get around the protection."), false);
+                return (new(false, $"{f.Name}: {Drm.Refusal}"), false);
             if (f.Error != null) return (new(false, $"{f.Name}: {f.Error}"), false);
         }
 
@@ -39,7 +39,7 @@ public static class ToolRun
         var tmp = Paths.NewTempDir();
         // The engine writes beside the output under a temporary name, which is renamed only after
         // the checks pass.
-        var part = output + ".morph-part";
+        var part = output + Journal.PartSuffix;
         var journal = "";
         var since = System.Diagnostics.Stopwatch.StartNew();
         try
@@ -138,9 +138,9 @@ public static class ToolRun
         // The engine fills %03d with the part number, so a literal % in the file name is doubled
         // to stay literal.
         var template = Path.Combine(folder,
-            pattern.Replace("%", "%%") + "%03d.morph-part");
+            pattern.Replace("%", "%%") + "%03d" + Journal.PartSuffix);
         // The same wildcard both lists this run's parts and removes them.
-        var star = Path.Combine(folder, pattern + "*.morph-part");
+        var star = Path.Combine(folder, pattern + "*" + Journal.PartSuffix);
 
         var tmp = Paths.NewTempDir();
         var journal = "";

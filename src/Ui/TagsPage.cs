@@ -102,7 +102,7 @@ public sealed class TagsPage : PageBase, IDropTarget
                 row.Children.Add(remove);
                 var have = string.Join("  ·  ", new[] { f.Tag("title"), f.Tag("artist"), f.Tag("album") }.Where(x => x.Length > 0));
                 row.Children.Add(Kit.Stack(1, Kit.T(f.Name, 13, bold: true), Kit.T(f.Drm is not null
-                    ? "This file is copy-protected (DRM), so Morph cannot convert it and does not try to get around the protection."
+                    ? Drm.Refusal
                     : f.Error ?? ((have.Length > 0 ? have : "No tags") + (f.Cover is not null ? "  ·  has a cover" : "")), 12, f.Drm is not null || f.Error is not null ? Kit.Bad : Kit.Dim)));
                 _list.Children.Add(row);
             }

@@ -86,7 +86,7 @@ public sealed class JoinPage : PageBase, IDropTarget
             row.Children.Add(buttons);
             row.Children.Add(Kit.Stack(1,
                 Kit.T($"{i + 1}. {f.Name}", 13, null, true),
-                Kit.T(f.Drm != null ? "This file is copy-protected (DRM), so Morph cannot convert it and does not try to get around the protection."
+                Kit.T(f.Drm != null ? Morph.Media.Drm.Refusal
                       : f.Error ?? Morph.Core.Work.Describe(f) + (f.Video is { } v ? $"  ·  {v.Width}×{v.Height}" : "") + "  ·  " + Morph.Core.Fmt.Duration(f.Duration), 12, f.Drm != null || f.Error != null ? Kit.Bad : Kit.Dim)));
             _list.Children.Add(row);
         }
@@ -99,7 +99,7 @@ public sealed class JoinPage : PageBase, IDropTarget
         _go.IsEnabled = _files.Count >= 2 && bad == null && !_runner.Busy;
         if (_files.Count < 2) { _verdict.Text = "Add at least two files."; _verdict.Foreground = Kit.Dim; return; }
         if (bad != null) { _verdict.Text = bad.Name + " cannot be used: " +
-            (bad.Drm != null ? "This file is copy-protected (DRM), so Morph cannot convert it and does not try to get around the protection." : bad.Error); _verdict.Foreground = Kit.Bad; return; }
+            (bad.Drm != null ? Morph.Media.Drm.Refusal : bad.Error); _verdict.Foreground = Kit.Bad; return; }
 
         var diff = Morph.Media.Joiner.Differences(_files);
         var total = _files.Sum(f => f.Duration);
